@@ -6,7 +6,7 @@ using System.Text;
 using System.IO;
 using OpenTK;
 using System.Reflection;
-using NCnetic;
+using BeldeNia;
 
 namespace MeshGeneration
 {
@@ -703,7 +703,7 @@ namespace MeshGeneration
            
                 // Normalize runs only for meshes under 100000 triangles.
                 if (A.Triangles.Count() < 100000)
-                    A.Normalize(0.8f);
+                    A.A(0.8f);
 
                 // The check is on the product of the three factors, so scaling is skipped when
                 // that product is about 1. For example, (2, 0.5, 1) gives a product of 1.

@@ -2015,6 +2015,8 @@ namespace MeshGeneration
 						{
 							step.End.X = Cycle.RetractHeight;
 						}
+						// The end was set after ApplyState, so the length is taken again.
+						step.Length = Math.Sqrt(Math.Pow(step.End.X - step.Start.X, 2.0) + Math.Pow(step.End.Y - step.Start.Y, 2.0) + Math.Pow(step.End.Z - step.Start.Z, 2.0));
 					}
 					else if (Cycle.Mode == CycleState.CycleMode.Repeat)
 					{
