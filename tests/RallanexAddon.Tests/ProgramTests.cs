@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Drawing;
 using BeldeNia;
 using MeshGeneration;
 using Xunit;
@@ -65,6 +66,80 @@ namespace RallanexAddon.Tests
             End(moves[12], 40, 10, 0);
             End(moves[13], 7, 10, 0);
             Assert.Equal(33, moves[13].Length, 6);
+        }
+    
+        [Fact]
+        public void EntryCutsItsTextUnlessKeptAndExtractsItsGroup()
+        {
+            ncLexerEntry comment = new ncLexerEntry(Color.Green, "C", @"\(X\d+\)", false);
+            comment.Links.Add(new ncLexerLink(@"X(\d+)", ncLexerLink.CmdType.Comment, true, 1));
+            ncLexerEntry word = new ncLexerEntry(Color.Black, "X", @"X\d+", true);
+            word.Links.Add(new ncLexerLink(@"X(\d+)", ncLexerLink.CmdType.X, true, 1));
+            ncLexerEntry again = new ncLexerEntry(Color.Black, "Y", @"X(\d+)", false);
+            again.Links.Add(new ncLexerLink(@"X(\d+)", ncLexerLink.CmdType.Y, true, 0));
+
+            List<ProgramParser.Token> tokens = ProgramParser.Lex("X5 (X99)", new List<ncLexerEntry> { comment, word, again });
+
+            Assert.Equal(new[] { "X:5", "Y:X5", "Comment:99" }, tokens.Select(t => t.Cmd + ":" + t.Text));
+        }
+
+        [Fact]
+        public void ExpressionIsResolvedWhenItsBlockRuns()
+        {
+            List<ncMove> moves = Run("#1 = 2\nG1 X[#1 * 3] F100\n#1 = 5\nG1 X#1\nG1 Y[#9 + ]");
+            Assert.Equal(6, moves[0].P.X, 9);
+            Assert.Equal(5, moves[1].P.X, 9);
+            // A malformed expression leaves the old value.
+            Assert.Equal(0, moves[2].P.Y, 9);
+        }
+
+        [Fact]
+        public void ConditionTakesOneBranchAndLoopsEnd()
+        {
+            string program = string.Join("\n",
+                "#1 = 3",
+                "IF [#1 GT 2]",
+                "G1 X1 F100",
+                "ELSE",
+                "G1 X2",
+                "ENDIF",
+                "IF [#1 EQ 2] G1 Y7",
+                "WHILE [#1 LT 6] DO1",
+                "#1 = #1 + 1",
+                "G1 Z#1",
+                "END1",
+                "N50 #2 = 0",
+                "N60 #2 = #2 + 1",
+                "IF [#2 LT 4] GOTO 60",
+                "G1 Y#2");
+            List<ncMove> moves = Run(program);
+            Assert.Equal(new[] { "1,0,0", "1,0,4", "1,0,5", "1,0,6", "1,4,6" }, moves.Select(m => m.P.X + "," + m.P.Y + "," + m.P.Z));
+        }
+
+        [Fact]
+        public void EndlessJumpIsBoundedByMaxLoops()
+        {
+            List<ncMove> moves = Run("#1 = 0\nN10 #1 = #1 + 1\nGOTO 10\nG1 X#1 F100");
+            Assert.Equal(999999 + 1, moves.Single().P.X, 9);
+        }
+
+        [Fact]
+        public void EvaluatorKeepsPrecedenceComparesAndCallsFunctions()
+        {
+            a evaluator = new a(Math.PI / 180, 1E-06);
+            Assert.Equal(-1, evaluator.A("1 + 2 * 3 - 2 ^ 3"));
+            Assert.Equal(-4, evaluator.A("-2^2"));
+            Assert.Equal(9, evaluator.A("[1 + 2] * (1 + 2)"));
+            Assert.Equal(1500, evaluator.A("1.5E3"));
+            Assert.Equal(1, evaluator.A("1 EQ 1.0000001"));
+            Assert.Equal(0, evaluator.A("1 <> 1.0000001"));
+            Assert.Equal(1, evaluator.A("2 >= 2 AND NOT 3 < 2 OR 0"));
+            Assert.Equal(0.5, evaluator.A("SIN[30]"), 12);
+            Assert.Equal(45, evaluator.A("ATAN[1]"), 12);
+            Assert.Equal(new double[] { 3, -3, 2, -2, 3 }, new[] { "ROUND[2.5]", "ROUND[-2.5]", "FIX[2.7]", "FUP[-2.7]", "SQRT[ABS[-9]]" }.Select(evaluator.A));
+            Assert.ThrowsAny<Exception>(() => evaluator.A("2 *"));
+            Assert.ThrowsAny<Exception>(() => evaluator.A("(2"));
+            Assert.ThrowsAny<Exception>(() => evaluator.A("#1"));
         }
     }
 }
