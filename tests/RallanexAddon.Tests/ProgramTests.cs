@@ -6,6 +6,9 @@ using BeldeNia;
 using MeshGeneration;
 using Xunit;
 
+// PathProcessor keeps its machine state in a static field: runs must not overlap.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RallanexAddon.Tests
 {
     public class ProgramTests
