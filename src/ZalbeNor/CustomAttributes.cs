@@ -1349,11 +1349,11 @@ namespace ZalbeNor
             // the returned PropertyDescriptorCollection
             public PropertyDescriptorCollection GetProperties(Attribute[] attributes)
             {
-                // Every property returned, fixed or custom, is filtered and built with a
-                // DoubleTypeConverter attribute added to the requested attributes.
+                // The fixed properties are filtered by the requested attributes; the custom ones
+                // are built with a DoubleTypeConverter attribute added to them.
                 List<Attribute> listAttributes = attributes.ToList();
                 listAttributes.Add(new TypeConverterAttribute(typeof(DoubleTypeConverter)));
-                attributes = listAttributes.ToArray();
+                Attribute[] customAttributes = listAttributes.ToArray();
 
                 // Get the default collection
                 PropertyDescriptorCollection orig = TypeDescriptor.GetProperties(this, attributes, true);
@@ -1369,7 +1369,7 @@ namespace ZalbeNor
                 for (int i = 0; i < Count; i++)
                 {
                     CustomProperty Value = this[i];
-                    origDescriptors[orig.Count + i] = new CustomPropertyDescriptor(ref Value, attributes);
+                    origDescriptors[orig.Count + i] = new CustomPropertyDescriptor(ref Value, customAttributes);
                 }
 
                 // Return the new collection
