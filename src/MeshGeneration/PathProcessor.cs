@@ -2799,38 +2799,36 @@ namespace MeshGeneration
 					double endAngle = Math.Atan2(End.Z - state.Center.Z, End.X - state.Center.X);
 					if (!hasI)
 					{
-						// In the XZ and YZ planes the angle goes through the degree-to-radian
-						// factor again, while the XY branch above uses it as stored.
-						centerX = state.Center.X + startDistance * Math.Cos(startAngle - state.Angle * def.ConversionFactorAngle * Math.PI / 180.0);
+						centerX = state.Center.X + startDistance * Math.Cos(startAngle - state.Angle);
 					}
 					else if (state.ArcMode == ncMove.ArcType.Relative)
 					{
-						centerX = state.Center.X + startDistance * Math.Cos(startAngle - state.Angle * def.ConversionFactorAngle * Math.PI / 180.0);
+						centerX = state.Center.X + startDistance * Math.Cos(startAngle - state.Angle);
 						centerX += fromStartX;
 					}
 					else if (state.ArcMode == ncMove.ArcType.RelativetoEnd)
 					{
-						centerX = state.Center.X + endDistance * Math.Cos(endAngle - state.Angle * def.ConversionFactorAngle * Math.PI / 180.0);
+						centerX = state.Center.X + endDistance * Math.Cos(endAngle - state.Angle);
 						centerX += fromEndX;
 					}
 					if (!hasK)
 					{
-						centerZ = state.Center.Z + startDistance * Math.Sin(startAngle - state.Angle * def.ConversionFactorAngle * Math.PI / 180.0);
+						centerZ = state.Center.Z + startDistance * Math.Sin(startAngle - state.Angle);
 					}
 					else if (state.ArcMode == ncMove.ArcType.Relative)
 					{
-						centerZ = state.Center.Z + startDistance * Math.Sin(startAngle - state.Angle * def.ConversionFactorAngle * Math.PI / 180.0);
+						centerZ = state.Center.Z + startDistance * Math.Sin(startAngle - state.Angle);
 						centerZ += fromStartZ;
 					}
 					else if (state.ArcMode == ncMove.ArcType.RelativetoEnd)
 					{
-						centerZ = state.Center.Z + endDistance * Math.Sin(endAngle - state.Angle * def.ConversionFactorAngle * Math.PI / 180.0);
+						centerZ = state.Center.Z + endDistance * Math.Sin(endAngle - state.Angle);
 						centerZ += fromEndZ;
 					}
 					double distance = Math.Sqrt(Math.Pow(centerX - state.Center.X, 2.0) + Math.Pow(centerZ - state.Center.Z, 2.0));
 					double angle = Math.Atan2(centerZ - state.Center.Z, centerX - state.Center.X);
-					ArcCenter.X = state.Center.X + distance * Math.Cos(angle + state.Angle * def.ConversionFactorAngle * Math.PI / 180.0);
-					ArcCenter.Z = state.Center.Z + distance * Math.Sin(angle + state.Angle * def.ConversionFactorAngle * Math.PI / 180.0);
+					ArcCenter.X = state.Center.X + distance * Math.Cos(angle + state.Angle);
+					ArcCenter.Z = state.Center.Z + distance * Math.Sin(angle + state.Angle);
 					return;
 				}
 				if (state.WorkPlane == ncMove.WorkingPlane.YZ)
@@ -2847,36 +2845,36 @@ namespace MeshGeneration
 					double endAngle = Math.Atan2(End.Z - state.Center.Z, End.Y - state.Center.Y);
 					if (!hasJ)
 					{
-						centerY = state.Center.Y + startDistance * Math.Cos(startAngle - state.Angle * def.ConversionFactorAngle * Math.PI / 180.0);
+						centerY = state.Center.Y + startDistance * Math.Cos(startAngle - state.Angle);
 					}
 					else if (state.ArcMode == ncMove.ArcType.Relative)
 					{
-						centerY = state.Center.Y + startDistance * Math.Cos(startAngle - state.Angle * def.ConversionFactorAngle * Math.PI / 180.0);
+						centerY = state.Center.Y + startDistance * Math.Cos(startAngle - state.Angle);
 						centerY += fromStartY;
 					}
 					else if (state.ArcMode == ncMove.ArcType.RelativetoEnd)
 					{
-						centerY = state.Center.Y + endDistance * Math.Cos(endAngle - state.Angle * def.ConversionFactorAngle * Math.PI / 180.0);
+						centerY = state.Center.Y + endDistance * Math.Cos(endAngle - state.Angle);
 						centerY += fromEndY;
 					}
 					if (!hasK)
 					{
-						centerZ = state.Center.Z + startDistance * Math.Sin(startAngle - state.Angle * def.ConversionFactorAngle * Math.PI / 180.0);
+						centerZ = state.Center.Z + startDistance * Math.Sin(startAngle - state.Angle);
 					}
 					else if (state.ArcMode == ncMove.ArcType.Relative)
 					{
-						centerZ = state.Center.Z + startDistance * Math.Sin(startAngle - state.Angle * def.ConversionFactorAngle * Math.PI / 180.0);
+						centerZ = state.Center.Z + startDistance * Math.Sin(startAngle - state.Angle);
 						centerZ += fromStartZ;
 					}
 					else if (state.ArcMode == ncMove.ArcType.RelativetoEnd)
 					{
-						centerZ = state.Center.Z + endDistance * Math.Sin(endAngle - state.Angle * def.ConversionFactorAngle * Math.PI / 180.0);
+						centerZ = state.Center.Z + endDistance * Math.Sin(endAngle - state.Angle);
 						centerZ += fromEndZ;
 					}
 					double distance = Math.Sqrt(Math.Pow(centerY - state.Center.Y, 2.0) + Math.Pow(centerZ - state.Center.Z, 2.0));
 					double angle = Math.Atan2(centerZ - state.Center.Z, centerY - state.Center.Y);
-					ArcCenter.Y = state.Center.Y + distance * Math.Cos(angle + state.Angle * def.ConversionFactorAngle * Math.PI / 180.0);
-					ArcCenter.Z = state.Center.Z + distance * Math.Sin(angle + state.Angle * def.ConversionFactorAngle * Math.PI / 180.0);
+					ArcCenter.Y = state.Center.Y + distance * Math.Cos(angle + state.Angle);
+					ArcCenter.Z = state.Center.Z + distance * Math.Sin(angle + state.Angle);
 				}
 			}
 

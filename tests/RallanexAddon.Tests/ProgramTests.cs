@@ -144,5 +144,21 @@ namespace RallanexAddon.Tests
             Assert.ThrowsAny<Exception>(() => evaluator.A("(2"));
             Assert.ThrowsAny<Exception>(() => evaluator.A("#1"));
         }
+
+        [Fact]
+        public void RotatedArcKeepsItsCentreInEveryPlane()
+        {
+            List<ncLexerEntry> lexer = ProgramParser.DefaultLexer();
+            ncLexerEntry rotation = new ncLexerEntry(Color.Blue, "G68", @"G68(?![\d.])", false);
+            rotation.Links.Add(new ncLexerLink("G68", ncLexerLink.CmdType.Rotation, false, 0));
+            lexer.Insert(0, rotation);
+            foreach (string plane in new[] { "G17 G68 X0 Y0 R90\nG1 X10 F100\nG2 X-10 I-10 J0", "G18 G68 X0 Z0 R90\nG1 X10 F100\nG2 X-10 I-10 K0", "G19 G68 Y0 Z0 R90\nG1 Y10 F100\nG2 Y-10 J-10 K0" })
+            {
+                ncMove arc = Run(plane, null, lexer).Last();
+                Assert.Equal(ncMove.MoveType.CircularCW, arc.Type);
+                Assert.Equal(0, Math.Abs(arc.C.X) + Math.Abs(arc.C.Y) + Math.Abs(arc.C.Z), 9);
+                Assert.Equal(10 * Math.PI, arc.Length, 9);
+            }
+        }
     }
 }
