@@ -701,7 +701,7 @@ namespace MeshGeneration
                     }
                 }
            
-                // Normalize runs only for meshes under 100000 triangles.
+                // Feature edges are built only for meshes under 100000 triangles.
                 if (A.Triangles.Count() < 100000)
                     A.A(0.8f);
 
