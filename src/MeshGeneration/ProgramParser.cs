@@ -353,7 +353,7 @@ namespace MeshGeneration
                         break;
                     default:
                         // The modes are block items of the kind of the same name.
-                        if (Enum.TryParse(token.Cmd.ToString(), out PathProcessor.BlockItem.CommandKind kind) && !MoveTypes.Contains(token.Cmd))
+                        if (Enum.TryParse(token.Cmd.ToString(), out PathProcessor.BlockItem.CommandKind kind))
                         {
                             items.Add(new PathProcessor.BlockItem(line, block, kind));
                         }
