@@ -332,13 +332,15 @@ namespace MeshGeneration
 													state.Block = item.Line;
 													// Going home builds a rapid from the current end
 													// straight to home without `ApplyState`, so no
-													// offsets, scaling or rotation apply.
+													// offsets, scaling or rotation apply, and its
+													// length is taken here.
 													MoveCommand homeMove = state.Clone3();
 													homeMove.MoveType = ncMove.MoveType.Rapid;
 													homeMove.Start = homeMove.End.Clone4();
 													homeMove.StartAngles = homeMove.EndAngles.Clone4();
 													homeMove.End = new Vector32(def.HomePosXYZ.X, def.HomePosXYZ.Y, def.HomePosXYZ.Z);
 													homeMove.EndAngles = new Vector32(def.HomePosABC.X, def.HomePosABC.Y, def.HomePosABC.Z);
+													homeMove.Length = Math.Sqrt(Math.Pow(homeMove.End.X - homeMove.Start.X, 2.0) + Math.Pow(homeMove.End.Y - homeMove.Start.Y, 2.0) + Math.Pow(homeMove.End.Z - homeMove.Start.Z, 2.0));
 													result.Moves.Add(homeMove.ToMove());
 													state.End = homeMove.End.Clone4();
 													state.EndAngles = homeMove.EndAngles.Clone4();
@@ -363,6 +365,7 @@ namespace MeshGeneration
 													returnMove.StartAngles = returnMove.EndAngles.Clone4();
 													returnMove.End = new Vector32(def.HomePosXYZ.X, def.HomePosXYZ.Y, def.HomePosXYZ.Z);
 													returnMove.EndAngles = new Vector32(def.HomePosABC.X, def.HomePosABC.Y, def.HomePosABC.Z);
+													returnMove.Length = Math.Sqrt(Math.Pow(returnMove.End.X - returnMove.Start.X, 2.0) + Math.Pow(returnMove.End.Y - returnMove.Start.Y, 2.0) + Math.Pow(returnMove.End.Z - returnMove.Start.Z, 2.0));
 													result.Moves.Add(returnMove.ToMove());
 													state.End = returnMove.End.Clone4();
 													state.EndAngles = returnMove.EndAngles.Clone4();

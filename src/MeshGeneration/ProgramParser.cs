@@ -106,6 +106,19 @@ namespace MeshGeneration
             }
             Add(Color.ForestGreen, @"\([^)]*\)", (@"\((.*)\)", Cmd.Comment, 1));
             Add(Color.ForestGreen, @";.*$", (@";(.*)", Cmd.Comment, 1));
+            // Keywords for the commands that ISO has no common code for, and the plane's normal
+            // words, before any shorter pattern that their text holds.
+            Code(Color.Blue, "WORKAREAMIN", Cmd.WorkAreaMin);
+            Code(Color.Blue, "WORKAREAMAX", Cmd.WorkAreaMax);
+            Add(Color.Blue, @"DEPTHCUT\s*" + WordValue, (WordValue, Cmd.DepthCut, 1));
+            Code(Color.Blue, "BEVELANGLE", Cmd.BevelAngle);
+            Add(Color.Red, @"NAMEDSUBPROGRAM\s+\S+", (@"\s(\S+)", Cmd.NamedSubProgram, 1));
+            Add(Color.Red, @"PROGRAMSWITCH\s+\S+", (@"\s(\S+)", Cmd.ProgramSwitch, 1));
+            Code(Color.Blue, "CIRCULARAPT", Cmd.CircularAPT);
+            foreach (Cmd word in new[] { Cmd.CustomPlaneX, Cmd.CustomPlaneY, Cmd.CustomPlaneZ })
+            {
+                Add(Color.Black, word.ToString().ToUpperInvariant() + @"\s*" + WordValue, (WordValue, word, 1));
+            }
             Add(Color.Gray, @"N\d+", (@"N(\d+)", Cmd.BlockNumber, 1));
             Add(Color.DarkMagenta, @"IF\s*" + Condition, (Condition, Cmd.If, 1));
             Add(Color.DarkMagenta, @"ELSE", ("ELSE", Cmd.Else, -1));
@@ -119,6 +132,7 @@ namespace MeshGeneration
             Add(Color.Red, @"M99" + CodeEnd, ("M99", Cmd.SubProgramEnd, -1));
             Add(Color.Red, @"M30" + CodeEnd + @"|M0?2" + CodeEnd, ("M", Cmd.ProgramEnd, -1));
             Add(Color.Purple, @"T\d+(\s*M0?6" + CodeEnd + ")?", (@"T(\d+)", Cmd.ToolChange, 1));
+            Add(Color.Blue, @"G(?=[-+]?[#\[])" + WordValue, (WordValue, Cmd.ModeSelector, 1));
             Code(Color.Blue, "G0?0", Cmd.Rapid);
             Code(Color.Blue, "G0?1", Cmd.Linear);
             Code(Color.Blue, "G0?2", Cmd.CircularCW);
@@ -134,7 +148,18 @@ namespace MeshGeneration
             Code(Color.Blue, "G41", Cmd.MaterialLeft);
             Code(Color.Blue, "G42", Cmd.MaterialRight);
             Add(Color.Blue, "G5[4-9]" + CodeEnd, (@"5\d", Cmd.OffsetSelect, 0));
+            Code(Color.Blue, @"G28\.1", Cmd.SetHome);
             Code(Color.Blue, "G28", Cmd.GoViaPoint);
+            Code(Color.Blue, "G30", Cmd.GoHome);
+            Code(Color.Blue, "G53", Cmd.ReturnToHome);
+            Code(Color.Blue, "G52", Cmd.OffsetTable);
+            Code(Color.Blue, @"G68\.2", Cmd.TiltOffset);
+            Code(Color.Blue, "G68", Cmd.Rotation);
+            // G69 cancels the rotation (an angle of 0) and the tilt.
+            Code(Color.Blue, "G69", Cmd.Rotation, Cmd.TiltClear);
+            Code(Color.Blue, "G51", Cmd.Scale);
+            // G50 cancels the scaling (factors of 1).
+            Code(Color.Blue, "G50", Cmd.Scale);
             Code(Color.Blue, "G81", Cmd.Repeated);
             Code(Color.Blue, "G80", Cmd.CycleReset);
             Code(Color.Blue, "G98", Cmd.CycleStartMode);
@@ -143,6 +168,9 @@ namespace MeshGeneration
             {
                 Add(Color.Black, word + @"\s*" + WordValue, (WordValue, word, 1));
             }
+            Add(Color.Black, @"U\s*" + WordValue, (WordValue, Cmd.XRelative, 1));
+            Add(Color.Black, @"V\s*" + WordValue, (WordValue, Cmd.YRelative, 1));
+            Add(Color.Black, @"W\s*" + WordValue, (WordValue, Cmd.ZRelative, 1));
             Add(Color.Black, @"R\s*" + WordValue, (WordValue, Cmd.Radius, 1));
             Add(Color.Black, @"L\s*" + WordValue, (WordValue, Cmd.RepeatCount, 1));
             Add(Color.DarkOrange, @"F\s*" + WordValue, (WordValue, Cmd.Feed, 1));

@@ -148,17 +148,34 @@ namespace RallanexAddon.Tests
         [Fact]
         public void RotatedArcKeepsItsCentreInEveryPlane()
         {
-            List<ncLexerEntry> lexer = ProgramParser.DefaultLexer();
-            ncLexerEntry rotation = new ncLexerEntry(Color.Blue, "G68", @"G68(?![\d.])", false);
-            rotation.Links.Add(new ncLexerLink("G68", ncLexerLink.CmdType.Rotation, false, 0));
-            lexer.Insert(0, rotation);
             foreach (string plane in new[] { "G17 G68 X0 Y0 R90\nG1 X10 F100\nG2 X-10 I-10 J0", "G18 G68 X0 Z0 R90\nG1 X10 F100\nG2 X-10 I-10 K0", "G19 G68 Y0 Z0 R90\nG1 Y10 F100\nG2 Y-10 J-10 K0" })
             {
-                ncMove arc = Run(plane, null, lexer).Last();
+                ncMove arc = Run(plane).Last();
                 Assert.Equal(ncMove.MoveType.CircularCW, arc.Type);
                 Assert.Equal(0, Math.Abs(arc.C.X) + Math.Abs(arc.C.Y) + Math.Abs(arc.C.Z), 9);
                 Assert.Equal(10 * Math.PI, arc.Length, 9);
             }
+        }
+
+        [Fact]
+        public void RotationScaleOffsetAndHomeMovesEndWhereTheyShould()
+        {
+            List<ncMove> moves = Run(string.Join("\n",
+                "G90 G68 X0 Y0 R90",
+                "G1 X10 Y0 F100",
+                "G69 G51 X0 Y0 I2 J2",
+                "G1 X10 Y5",
+                "G50 G52 X100",
+                "G1 X0 Y0",
+                "G53 G0 X30 Y40",
+                "G30"));
+            Assert.Equal(new[] { 2, 4, 6, 7, 8 }, moves.Select(m => m.Line));
+            End(moves[0], 0, 10, 0);
+            End(moves[1], 20, 10, 0);
+            End(moves[2], 100, 0, 0);
+            End(moves[3], 30, 40, 0);
+            End(moves[4], 0, 0, 0);
+            Assert.Equal(50, moves[4].Length, 9);
         }
     }
 }
