@@ -96,10 +96,12 @@ namespace RallanexAddon
                 int entry = i;
                 sections.Add(("ENTRY " + (i + 1) + " " + Lexer[i].CmdName, () => new CustomAttributes.EntryEdit(Lexer[entry]), o =>
                 {
-                    // The converted entry has no links: they are put back.
-                    List<ncLexerLink> links = Lexer[entry].Links;
+                    // The converted entry has no links: it keeps the first LINKS NB of the old
+                    // ones, and blank ones up to that count.
+                    int count = ((CustomAttributes.EntryEdit)o).LinkNb;
+                    List<ncLexerLink> links = Lexer[entry].Links.Take(count).ToList();
                     Lexer[entry] = ((CustomAttributes.EntryEdit)o).ncLexerEntryConvert();
-                    Lexer[entry].Links = links;
+                    Lexer[entry].Links = links.Concat(Enumerable.Range(0, count - links.Count).Select(n => new ncLexerLink(string.Empty, ncLexerLink.CmdType.None, false, 0))).ToList();
                 }));
                 for (int j = 0; j < Lexer[i].Links.Count; j++)
                 {

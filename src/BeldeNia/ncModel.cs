@@ -152,7 +152,7 @@ namespace BeldeNia
         public double ConversionFactorA = 1, ConversionFactorB = 1, ConversionFactorC = 1;
         public double ConversionFactorF = 1, ConversionFactorS = 1, ConversionFactorR = 1, ConversionFactorAngle = 1;
         public List<ncOffsetTable> OffsetTables = new List<ncOffsetTable>();
-        public ncOffsetTable ReferenceShift = new ncOffsetTable(string.Empty);
+        public ncOffsetTable ReferenceShift = new ncOffsetTable(string.Empty) { Active = true };
         public ncPartPos PartPositioning = new ncPartPos();
         public ncStock DefaultStock = new ncStock();
         public double DepthCut;

@@ -899,9 +899,10 @@ namespace ZalbeNor
                         T = new BeldeNia.ncTool(this.Name, this.Nb, this.Color, this.HeightCompensation, this.RadiusCompensation, this.H, this.L, this.D, this.RR, this.RZ, this.Alpha, this.Beta, this.D0, this.L0, null);
                         break;
                 }
-                // Axis is not a constructor argument, so it is copied after construction for every
-                // non-NULL type.
+                // Axis and Type are not constructor arguments, so they are copied after
+                // construction for every non-NULL type.
                 T.Axis = this.Axis;
+                T.Type = this.Type;
 
                 if (this.Holder)
                 {

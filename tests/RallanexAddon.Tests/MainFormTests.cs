@@ -13,7 +13,7 @@ namespace RallanexAddon.Tests
     {
         private static readonly string Example = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "examples", "pocket.nc"));
 
-        private static MainForm Open(string program)
+        internal static MainForm Open(string program)
         {
             MainForm form = new MainForm();
             form.Show();
@@ -23,7 +23,7 @@ namespace RallanexAddon.Tests
         }
 
         // Types a value into a row of a section, as the grid does.
-        private static void Edit(MainForm form, string section, string row, object value)
+        internal static void Edit(MainForm form, string section, string row, object value)
         {
             form.Sections.SelectedIndex = form.Sections.Items.IndexOf(section);
             object edit = form.Grid.SelectedObject;
@@ -49,6 +49,17 @@ namespace RallanexAddon.Tests
             {
                 Edit(form, "CONVERSIONS", "X", 2.0);
                 Assert.Equal(new[] { 20.0, 40, 60, 60 }, form.Moves.Select(m => m.P.X));
+
+                Edit(form, "OFFSETS", "Xref", 5.0);
+                Assert.Equal(new[] { 25.0, 45, 65, 65 }, form.Moves.Select(m => m.P.X));
+
+                // A second link on the feed's entry makes its lines relative.
+                int feed = form.Lexer.FindIndex(e => e.CmdName == "Feed") + 1;
+                Edit(form, "ENTRY " + feed + " Feed", "LinkNb", 2);
+                Edit(form, "    LINK " + feed + ".2", "Cmd", ncLexerLink.CmdType.XyzRelative);
+                Edit(form, "    LINK " + feed + ".2", "Pattern", "F");
+                Assert.Equal(new[] { 25.0, 65, 125, 125 }, form.Moves.Select(m => m.P.X));
+                Edit(form, "ENTRY " + feed + " Feed", "LinkNb", 1);
 
                 Edit(form, "TOOL 1", "RadiusCompensation", 4.0);
                 Assert.Equal(new[] { 0.0, 4, 4, 0 }, form.Moves.Select(m => m.ie));

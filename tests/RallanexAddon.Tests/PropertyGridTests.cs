@@ -13,7 +13,7 @@ namespace RallanexAddon.Tests
     public class PropertyGridTests
     {
         // The rows the property grid shows.
-        private static string[] Rows(object edit)
+        internal static string[] Rows(object edit)
         {
             return TypeDescriptor.GetProperties(edit, new Attribute[] { BrowsableAttribute.Yes }).Cast<PropertyDescriptor>().Select(p => p.Name).OrderBy(n => n).ToArray();
         }
