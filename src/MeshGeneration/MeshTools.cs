@@ -561,9 +561,9 @@ namespace MeshGeneration
                 if (System.IO.File.Exists(FileName))
                 {
                     string fileAsString = System.IO.File.ReadAllText(FileName);
-                    // A control character other than CR or LF marks the file as binary. A text STL
-                    // holds only printable characters and line breaks.
-                    if ((from x in fileAsString where (char.IsControl(x) && x != '\r' && x != '\n') select x).Any())
+                    // A control character other than CR, LF or tab marks the file as binary. A text
+                    // STL holds only printable characters, tabs and line breaks.
+                    if ((from x in fileAsString where (char.IsControl(x) && x != '\r' && x != '\n' && x != '\t') select x).Any())
                     {
                         using (BinaryReader reader = new BinaryReader(System.IO.File.OpenRead(FileName), Encoding.ASCII))
                         {
@@ -650,11 +650,11 @@ namespace MeshGeneration
                 // an empty mesh.
                 if (!A.Triangles.Any())
                 {
-                    var fl = new System.IO.StreamReader(FileName);
+                    using var fl = new System.IO.StreamReader(FileName);
                     Triangle T = new Triangle();
                     while (!(fl.Peek() < 0))
                     {
-                        string[] line = fl.ReadLine().Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
+                        string[] line = fl.ReadLine().Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                         if (line.Length == 0)
                             continue;
                         // A line with fewer tokens than this check or the float parses expect
@@ -705,9 +705,8 @@ namespace MeshGeneration
                 if (A.Triangles.Count() < 100000)
                     A.A(0.8f);
 
-                // The check is on the product of the three factors, so scaling is skipped when
-                // that product is about 1. For example, (2, 0.5, 1) gives a product of 1.
-                if (Math.Abs(p.Scale.X * p.Scale.Y * p.Scale.Z - 1) > 0.0001)
+                // Scaling is skipped only when every factor is about 1.
+                if (Math.Abs(p.Scale.X - 1) + Math.Abs(p.Scale.Y - 1) + Math.Abs(p.Scale.Z - 1) > 0.0001)
                 {
                     Scale(ref A, (float)p.Scale.X, (float)p.Scale.Y, (float)p.Scale.Z);
                 }
@@ -801,13 +800,16 @@ namespace MeshGeneration
             float A = (float)Math.Atan2(DebutArc[1] - Centre[1], DebutArc[0] - Centre[0]);
             float Af = (float)Math.Atan2(FinArc[1] - Centre[1], FinArc[0] - Centre[0]);
             // Counter-clockwise arcs have both angles mapped into (-2PI, 0]. Clockwise arcs have
-            // them mapped into [0, 2PI).
+            // them mapped into [0, 2PI). The end angle is then moved by a turn where needed, so
+            // that it lies ahead of the start in the arc's direction.
             if (ACH == true)
             {
                 if (A > 0)
                     A -= (float)(2 * Math.PI);
                 if (Af > 0)
                     Af -= (float)(2 * Math.PI);
+                if (Af < A)
+                    Af += (float)(2 * Math.PI);
             }
             else
             {
@@ -815,6 +817,8 @@ namespace MeshGeneration
                     A += (float)(2 * Math.PI);
                 if (Af < 0)
                     Af += (float)(2 * Math.PI);
+                if (Af > A)
+                    Af -= (float)(2 * Math.PI);
             }
             // Equal start and end angles are treated as a full circle instead of producing zero
             // steps.

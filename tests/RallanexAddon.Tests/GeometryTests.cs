@@ -63,15 +63,33 @@ namespace RallanexAddon.Tests
                 string.Format(System.Globalization.CultureInfo.InvariantCulture, "vertex {0} {1} {2}", f[6], f[7], f[8]),
                 "endloop", "endfacet"
             })).Concat(new[] { "endsolid cube" }));
+            // A text file indented with tabs is still text.
+            string tabbed = Path.GetTempFileName();
+            File.WriteAllLines(tabbed, File.ReadAllLines(ascii).Select(l => "\t" + l.Replace(' ', '\t')));
             ncPartPos position = new ncPartPos { CenteringTypeX = ncPartPos.CenteringType.Center, Translation = new ncCoord(0, 0, 5) };
 
-            foreach (string file in new[] { binary, ascii })
+            foreach (string file in new[] { binary, ascii, tabbed })
             {
                 MeshTools.Mesh mesh = MeshTools.LoadMesh(file, position);
                 Assert.Equal(12, mesh.Triangles.Count);
                 Assert.Equal(12, mesh.Edges.Count);
                 Assert.Equal(new[] { -5f, 5f, 0f, 10f, 5f, 15f }, new[] { MeshTools.MinX(mesh), MeshTools.MaxX(mesh), MeshTools.MinY(mesh), MeshTools.MaxY(mesh), MeshTools.MinZ(mesh), MeshTools.MaxZ(mesh) });
             }
+            // Factors whose product is 1 still scale each axis.
+            MeshTools.Mesh scaled = MeshTools.LoadMesh(binary, new ncPartPos { Scale = new ncCoord(2, 0.5, 1) });
+            Assert.Equal(new[] { 20f, 5f, 10f }, new[] { MeshTools.MaxX(scaled), MeshTools.MaxY(scaled), MeshTools.MaxZ(scaled) });
+        }
+
+        [Fact]
+        public void RevolvedArcsTurnTheirOwnWay()
+        {
+            // A counter-clockwise quarter from angle 0 up to the axis is a dome; a clockwise arc
+            // from 45 degrees down through angle 0 is a barrel's side.
+            MeshTools.Mesh dome = new MeshTools.Mesh(), barrel = new MeshTools.Mesh();
+            MeshTools.RevolveProfileWithArcs(new List<ncProfile> { ncTool.Point(ncProfile.ProfileType.MoveTo, 10, 0), new ncProfile(ncProfile.ProfileType.ArcCCWTo, new ncCoord2d(0, 10), new ncCoord2d(0, 0)) }, ref dome, 2, 0.5f, 0.1f);
+            MeshTools.RevolveProfileWithArcs(new List<ncProfile> { ncTool.Point(ncProfile.ProfileType.MoveTo, 6, 8), new ncProfile(ncProfile.ProfileType.ArcCWTo, new ncCoord2d(6, -8), new ncCoord2d(0, 0)) }, ref barrel, 2, 0.5f, 0.1f);
+            Assert.Equal(new[] { 0f, 10f, 10f }, new[] { MeshTools.MinZ(dome), MeshTools.MaxZ(dome), MeshTools.MaxX(dome) }.Select(v => (float)Math.Round(v, 1)));
+            Assert.Equal(new[] { -8f, 8f, 10f }, new[] { MeshTools.MinZ(barrel), MeshTools.MaxZ(barrel), MeshTools.MaxX(barrel) }.Select(v => (float)Math.Round(v, 1)));
         }
 
         private static List<ncMove> KinematicMoves(ncMove.KinMode mode, string program)
