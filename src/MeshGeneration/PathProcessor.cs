@@ -320,11 +320,10 @@ namespace MeshGeneration
 										{
 											case HomeCommand.HomeAction.SetHome:
 												// The home position is set from the current end,
-												// which is in converted units. `StartState`
-												// multiplies the home position by the conversion
-												// factors again.
-												def.HomePosXYZ = new ncCoord(state.End.X, state.End.Y, state.End.Z);
-												def.HomePosABC = new ncCoord(state.EndAngles.X, state.EndAngles.Y, state.EndAngles.Z);
+												// taken back to program units and degrees, in which
+												// `StartState` and the home moves read it.
+												def.HomePosXYZ = new ncCoord(state.End.X / def.ConversionFactorX, state.End.Y / def.ConversionFactorY, state.End.Z / def.ConversionFactorZ);
+												def.HomePosABC = new ncCoord(state.EndAngles.X / (def.ConversionFactorA * Math.PI / 180.0), state.EndAngles.Y / (def.ConversionFactorB * Math.PI / 180.0), state.EndAngles.Z / (def.ConversionFactorC * Math.PI / 180.0));
 												break;
 											case HomeCommand.HomeAction.GoHome:
 												{
@@ -338,8 +337,8 @@ namespace MeshGeneration
 													homeMove.MoveType = ncMove.MoveType.Rapid;
 													homeMove.Start = homeMove.End.Clone4();
 													homeMove.StartAngles = homeMove.EndAngles.Clone4();
-													homeMove.End = new Vector32(def.HomePosXYZ.X, def.HomePosXYZ.Y, def.HomePosXYZ.Z);
-													homeMove.EndAngles = new Vector32(def.HomePosABC.X, def.HomePosABC.Y, def.HomePosABC.Z);
+													homeMove.End = new Vector32(def.HomePosXYZ.X * def.ConversionFactorX, def.HomePosXYZ.Y * def.ConversionFactorY, def.HomePosXYZ.Z * def.ConversionFactorZ);
+													homeMove.EndAngles = new Vector32(def.HomePosABC.X * def.ConversionFactorA * Math.PI / 180.0, def.HomePosABC.Y * def.ConversionFactorB * Math.PI / 180.0, def.HomePosABC.Z * def.ConversionFactorC * Math.PI / 180.0);
 													homeMove.Length = Math.Sqrt(Math.Pow(homeMove.End.X - homeMove.Start.X, 2.0) + Math.Pow(homeMove.End.Y - homeMove.Start.Y, 2.0) + Math.Pow(homeMove.End.Z - homeMove.Start.Z, 2.0));
 													result.Moves.Add(homeMove.ToMove());
 													state.End = homeMove.End.Clone4();
@@ -363,8 +362,8 @@ namespace MeshGeneration
 													returnMove.MoveType = ncMove.MoveType.Rapid;
 													returnMove.Start = returnMove.End.Clone4();
 													returnMove.StartAngles = returnMove.EndAngles.Clone4();
-													returnMove.End = new Vector32(def.HomePosXYZ.X, def.HomePosXYZ.Y, def.HomePosXYZ.Z);
-													returnMove.EndAngles = new Vector32(def.HomePosABC.X, def.HomePosABC.Y, def.HomePosABC.Z);
+													returnMove.End = new Vector32(def.HomePosXYZ.X * def.ConversionFactorX, def.HomePosXYZ.Y * def.ConversionFactorY, def.HomePosXYZ.Z * def.ConversionFactorZ);
+													returnMove.EndAngles = new Vector32(def.HomePosABC.X * def.ConversionFactorA * Math.PI / 180.0, def.HomePosABC.Y * def.ConversionFactorB * Math.PI / 180.0, def.HomePosABC.Z * def.ConversionFactorC * Math.PI / 180.0);
 													returnMove.Length = Math.Sqrt(Math.Pow(returnMove.End.X - returnMove.Start.X, 2.0) + Math.Pow(returnMove.End.Y - returnMove.Start.Y, 2.0) + Math.Pow(returnMove.End.Z - returnMove.Start.Z, 2.0));
 													result.Moves.Add(returnMove.ToMove());
 													state.End = returnMove.End.Clone4();
@@ -782,6 +781,7 @@ namespace MeshGeneration
 												continue;
 											}
 											MoveBuilder namedBuilder = new MoveBuilder();
+											namedBuilder.Stock = Stock;
 											namedBuilder.Blocks.A(Blocks.B());
 											namedBuilder.Blocks.A(namedChild.A());
 											MoveBuilder namedResult = namedBuilder.ProcessBlocks(def, ref state);
@@ -792,10 +792,9 @@ namespace MeshGeneration
 											// of zero divides by zero.
 											if (!double.IsNaN(named.Angle))
 											{
-												// The angle is converted in place on the command, so
-												// running the same command again would convert it a
-												// second time.
-												named.Angle = named.Angle * def.ConversionFactorA * Math.PI / 180.0;
+												// The angle is converted into a local, so the command
+												// keeps its value for the next run.
+												double targetAngle = named.Angle * def.ConversionFactorA * Math.PI / 180.0;
 												bool first = true;
 												double startAngle = 0.0;
 												double totalLength = 0.0;
@@ -814,7 +813,7 @@ namespace MeshGeneration
 												{
 													runningLength += bevelMove.Length;
 													bevelMove.ig.AngleA = previousAngle;
-													bevelMove.ih.AngleA = startAngle + runningLength / totalLength * (named.Angle - startAngle);
+													bevelMove.ih.AngleA = startAngle + runningLength / totalLength * (targetAngle - startAngle);
 													previousAngle = bevelMove.ih.AngleA;
 												}
 												// The final interpolated angle becomes modal, so the
@@ -823,6 +822,10 @@ namespace MeshGeneration
 												state.BevelStart.AngleA = previousAngle;
 											}
 											result.Moves.AddRange(namedResult.Moves);
+											if (machineState.StopAt == int.MaxValue)
+											{
+												restart = true;
+											}
 										}
 										continue;
 									}
@@ -872,6 +875,7 @@ namespace MeshGeneration
 											for (int repeat = 0; (double)repeat < subCall.RepeatCount.Value; repeat++)
 											{
 												MoveBuilder subBuilder = new MoveBuilder();
+												subBuilder.Stock = Stock;
 												// In nested mode the subprogram sees only its own
 												// children. Otherwise it sees the caller's children
 												// list.
@@ -886,6 +890,10 @@ namespace MeshGeneration
 												subBuilder.Blocks.A(subChild.A());
 												MoveBuilder subResult = subBuilder.ProcessBlocks(def, ref state);
 												result.Moves.AddRange(subResult.Moves);
+												if (machineState.StopAt == int.MaxValue)
+												{
+													restart = true;
+												}
 											}
 										}
 									}
@@ -922,6 +930,7 @@ namespace MeshGeneration
 																if (!searching)
 																{
 																	MoveBuilder branch = new MoveBuilder();
+																	branch.Stock = Stock;
 																	branch.Blocks.A(Blocks.B());
 																	branch.Blocks.A().Items = labelTarget.A().Items;
 																	branch.Blocks.A().Name = Blocks.A().Name;
@@ -961,6 +970,7 @@ namespace MeshGeneration
 														while (condition.EvaluateCondition(condition.Expressions[0], state.Variables) && machineState.LoopCount < machineState.MaxLoops)
 														{
 															MoveBuilder loopBranch = new MoveBuilder();
+															loopBranch.Stock = Stock;
 															loopBranch.Blocks.A(Blocks.B());
 															loopBranch.Blocks.A().Items = loopTarget.A().Items;
 															loopBranch.Blocks.A().Name = Blocks.A().Name;
@@ -1070,6 +1080,14 @@ namespace MeshGeneration
 				RetractHeight = Math.Sqrt(-1.0);
 				Reference = Math.Sqrt(-1.0);
 				Increment = new ValueExpression(1.0);
+			}
+
+			internal CycleState Clone2()
+			{
+				CycleState clone = (CycleState)MemberwiseClone();
+				clone.Depth = new ValueExpression(Depth.Value, Depth.Source);
+				clone.Increment = new ValueExpression(Increment.Value, Increment.Source);
+				return clone;
 			}
 		}
 
@@ -1357,6 +1375,10 @@ namespace MeshGeneration
 				{
 					clone.BevelStart = BevelStart.Clone2();
 					clone.BevelEnd = BevelEnd.Clone2();
+				}
+				if (Cycle != null)
+				{
+					clone.Cycle = Cycle.Clone2();
 				}
 				clone.Variables = new List<ncVar>();
 				foreach (ncVar variable in Variables)
@@ -1884,19 +1906,9 @@ namespace MeshGeneration
 						Cycle.Mode = state.Cycle.Mode;
 					}
 				}
+				// Depth and reference stay in program units: the steps' `ApplyState` converts and
+				// offsets them as it does any programmed coordinate.
 				Cycle.Depth.Resolve(state.Variables);
-				if (state.WorkPlane == ncMove.WorkingPlane.XY)
-				{
-					Cycle.Depth.Value *= def.ConversionFactorZ;
-				}
-				else if (state.WorkPlane == ncMove.WorkingPlane.XZ)
-				{
-					Cycle.Depth.Value *= def.ConversionFactorY;
-				}
-				else if (state.WorkPlane == ncMove.WorkingPlane.YZ)
-				{
-					Cycle.Depth.Value *= def.ConversionFactorX;
-				}
 				// A missing depth or reference falls back to the modal value from the previous
 				// cycle.
 				if (double.IsNaN(Cycle.Depth.Value))
@@ -1910,19 +1922,19 @@ namespace MeshGeneration
 				{
 					if (!double.IsNaN(End.Z))
 					{
-						Cycle.Reference = End.Z * def.ConversionFactorZ;
+						Cycle.Reference = End.Z;
 					}
 				}
 				else if (state.WorkPlane == ncMove.WorkingPlane.XZ)
 				{
 					if (!double.IsNaN(End.Y))
 					{
-						Cycle.Reference = End.Y * def.ConversionFactorY;
+						Cycle.Reference = End.Y;
 					}
 				}
 				else if (state.WorkPlane == ncMove.WorkingPlane.YZ && !double.IsNaN(End.X))
 				{
-					Cycle.Reference = End.X * def.ConversionFactorX;
+					Cycle.Reference = End.X;
 				}
 				if (double.IsNaN(Cycle.Reference))
 				{
@@ -2527,10 +2539,9 @@ namespace MeshGeneration
 					}
 					if (state.AbcRelative)
 					{
-						// Relative angles add to the previous end, and absolute ones add only the
-						// reference and offset angles. In both cases the offsets are added once
-						// per programmed angle.
-						EndAngles.X += state.ReferenceAngles.X + state.OffsetAngles.X + state.EndAngles.X;
+						// Relative angles add to the previous end only, as relative coordinates
+						// do; absolute ones add the reference and offset angles.
+						EndAngles.X += state.EndAngles.X;
 					}
 					else
 					{
@@ -2549,7 +2560,7 @@ namespace MeshGeneration
 					}
 					if (state.AbcRelative)
 					{
-						EndAngles.Y += state.ReferenceAngles.Y + state.OffsetAngles.Y + state.EndAngles.Y;
+						EndAngles.Y += state.EndAngles.Y;
 					}
 					else
 					{
@@ -2567,7 +2578,7 @@ namespace MeshGeneration
 				}
 				if (state.AbcRelative)
 				{
-					EndAngles.Z += state.ReferenceAngles.Z + state.OffsetAngles.Z + state.EndAngles.Z;
+					EndAngles.Z += state.EndAngles.Z;
 				}
 				else
 				{

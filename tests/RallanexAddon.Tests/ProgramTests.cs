@@ -70,7 +70,28 @@ namespace RallanexAddon.Tests
             End(moves[13], 7, 10, 0);
             Assert.Equal(33, moves[13].Length, 6);
         }
-    
+
+        [Fact]
+        public void DrillingCycleConvertsOnceAndTakesTheModeOfEachRun()
+        {
+            // Z words count double; the second call drills in G99's repeat mode.
+            List<ncMove> moves = Run("G0 X0 Y0 Z10\nM98 P100\nG99\nM98 P100\nM30\nO100\nG81 X5 Y0 Z-5 R2\nG80\nM99", new ncMachineDef { ConversionFactorZ = 2 });
+            Assert.Equal(new[] { 20.0, 20, 4, -10, 20, 20, 4, -10, 4 }, moves.Select(m => m.P.Z));
+        }
+
+        [Fact]
+        public void SubprogramsShareTheStockAndEndTheProgram()
+        {
+            foreach (string call in new[] { "M98 P100", "NAMEDSUBPROGRAM 100" })
+            {
+                PathProcessor.MoveBuilder builder = new PathProcessor.MoveBuilder();
+                builder.Blocks = ProgramParser.Parse(call + "\nG1 X50 F100\nM30\nO100\nWORKAREAMIN X-5 Y-5 Z-5\nG1 X10 F100\nM30\nM99", ProgramParser.DefaultLexer());
+                ncStock stock = null;
+                Assert.Equal(10, PathProcessor.BuildMoves(builder, new ncMachineDef(), ref stock).Single().P.X);
+                Assert.Equal(-5, stock.Min.Z);
+            }
+        }
+
         [Fact]
         public void EntryCutsItsTextUnlessKeptAndExtractsItsGroup()
         {
@@ -176,6 +197,13 @@ namespace RallanexAddon.Tests
             End(moves[3], 30, 40, 0);
             End(moves[4], 0, 0, 0);
             Assert.Equal(50, moves[4].Length, 9);
+
+            // Home is in program units and degrees, as at the start; relative angles add to the
+            // last end, which already holds the G52 offset of 5 degrees.
+            ncMachineDef def = new ncMachineDef { ConversionFactorX = 2, HomePosXYZ = new ncCoord(10, 0, 0), HomePosABC = new ncCoord(0, 0, 90) };
+            moves = Run("G52 C5\nG0 C0\nG91 C10\nC10\nG90 G30\nG0 C45\nG28.1\nG0 C0\nG30", def);
+            Assert.Equal(new[] { 5.0, 15, 25, 90, 50, 5, 50 }, moves.Select(m => Math.Round(m.A.Z * 180 / Math.PI, 9)));
+            Assert.All(moves, m => Assert.Equal(20, m.P.X, 9));
         }
     }
 }
