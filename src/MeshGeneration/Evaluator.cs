@@ -9,20 +9,20 @@ namespace MeshGeneration
     /// functions SIN COS TAN (argument times the angle factor), ASIN ACOS ATAN (result divided by
     /// it), SQRT ABS ROUND FIX FUP. A malformed text throws.
     /// </summary>
-    internal class a
+    internal class Evaluator
     {
         private readonly double angleFactor;
         private readonly double tolerance;
         private string text;
         private int position;
 
-        internal a(double angleFactor, double tolerance)
+        internal Evaluator(double angleFactor, double tolerance)
         {
             this.angleFactor = angleFactor;
             this.tolerance = tolerance;
         }
 
-        internal double A(string expression)
+        internal double Evaluate(string expression)
         {
             text = expression.ToUpperInvariant();
             position = 0;

@@ -12,7 +12,7 @@ namespace MeshGeneration
             /// edge shared by two triangles whose normals' dot product is below the threshold.
             /// Triangles keep their own corners, so edges are matched by corner position.
             /// </summary>
-            internal void A(float threshold)
+            internal void ComputeEdges(float threshold)
             {
                 Dictionary<(Vector3, Vector3), List<Triangle>> users = new Dictionary<(Vector3, Vector3), List<Triangle>>();
                 foreach (Triangle T in Triangles)

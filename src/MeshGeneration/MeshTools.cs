@@ -703,7 +703,7 @@ namespace MeshGeneration
            
                 // Feature edges are built only for meshes under 100000 triangles.
                 if (A.Triangles.Count() < 100000)
-                    A.A(0.8f);
+                    A.ComputeEdges(0.8f);
 
                 // Scaling is skipped only when every factor is about 1.
                 if (Math.Abs(p.Scale.X - 1) + Math.Abs(p.Scale.Y - 1) + Math.Abs(p.Scale.Z - 1) > 0.0001)

@@ -25,7 +25,7 @@ namespace MeshGeneration
 			}
 
 			internal List<ncMove> Moves;
-			internal global::MeshGeneration.b<ProgramBlock> Blocks;
+			internal Tree<ProgramBlock> Blocks;
 			internal ncStock Stock;
 			internal bool finished = false;
 
@@ -34,7 +34,7 @@ namespace MeshGeneration
 			internal MoveBuilder()
 			{
 				Moves = new List<ncMove>();
-				Blocks = new global::MeshGeneration.b<ProgramBlock>(new ProgramBlock());
+				Blocks = new Tree<ProgramBlock>(new ProgramBlock());
 			}
 
 			internal void AddProgressHandler(ProgressHandler handler)
@@ -118,7 +118,7 @@ namespace MeshGeneration
 			{
 				MoveBuilder result = new MoveBuilder();
 				result.Stock = Stock;
-				result.Blocks.A().Name = Blocks.A().Name;
+				result.Blocks.GetValue().Name = Blocks.GetValue().Name;
 				if (finished)
 				{
 					return result;
@@ -140,14 +140,14 @@ namespace MeshGeneration
 						skipping = true;
 					}
 					int percent = 0;
-					for (int i = 0; i < Blocks.A().Items.Count && !restart; i++)
+					for (int i = 0; i < Blocks.GetValue().Items.Count && !restart; i++)
 					{
 						// Progress is reported only when the whole percentage changes. A handler
 						// setting Cancel stops this builder for good through `finished`, and the
 						// moves so far are returned.
-						if (percent != i * 100 / Blocks.A().Items.Count)
+						if (percent != i * 100 / Blocks.GetValue().Items.Count)
 						{
-							percent = i * 100 / Blocks.A().Items.Count;
+							percent = i * 100 / Blocks.GetValue().Items.Count;
 							ProgressEventArgs args = new ProgressEventArgs(percent);
 							progressHandler?.Invoke(this, args);
 							if (args.Cancel)
@@ -156,7 +156,7 @@ namespace MeshGeneration
 								return result;
 							}
 						}
-						BlockItem item = Blocks.A().Items[i];
+						BlockItem item = Blocks.GetValue().Items[i];
 						// Axis-linked variables are refreshed before every block, so expressions
 						// see the latest position.
 						state.UpdateVariables(state);
@@ -774,16 +774,16 @@ namespace MeshGeneration
 										// Every child block with a matching name is run. The state
 										// is passed by ref, so positions and modes carry through
 										// the subprogram into the caller.
-										foreach (global::MeshGeneration.b<ProgramBlock> namedChild in Blocks.B())
+										foreach (Tree<ProgramBlock> namedChild in Blocks.GetChildren())
 										{
-											if (namedChild.A().Name != named.Name)
+											if (namedChild.GetValue().Name != named.Name)
 											{
 												continue;
 											}
 											MoveBuilder namedBuilder = new MoveBuilder();
 											namedBuilder.Stock = Stock;
-											namedBuilder.Blocks.A(Blocks.B());
-											namedBuilder.Blocks.A(namedChild.A());
+											namedBuilder.Blocks.SetChildren(Blocks.GetChildren());
+											namedBuilder.Blocks.SetValue(namedChild.GetValue());
 											MoveBuilder namedResult = namedBuilder.ProcessBlocks(def, ref state);
 											// With an end angle given, the A bevel is ramped
 											// linearly by path length from the first move's start
@@ -862,9 +862,9 @@ namespace MeshGeneration
 								case BlockItem.CommandKind.SubProgramCall:
 									if (item is SubProgramCallCommand subCall)
 									{
-										foreach (global::MeshGeneration.b<ProgramBlock> subChild in Blocks.B())
+										foreach (Tree<ProgramBlock> subChild in Blocks.GetChildren())
 										{
-											if (subChild.A().Name != subCall.Name)
+											if (subChild.GetValue().Name != subCall.Name)
 											{
 												continue;
 											}
@@ -881,13 +881,13 @@ namespace MeshGeneration
 												// list.
 												if (def.SubManagment == ncMachineDef.SubPgmManagment.Nested)
 												{
-													subBuilder.Blocks.A(subChild.B());
+													subBuilder.Blocks.SetChildren(subChild.GetChildren());
 												}
 												else
 												{
-													subBuilder.Blocks.A(Blocks.B());
+													subBuilder.Blocks.SetChildren(Blocks.GetChildren());
 												}
-												subBuilder.Blocks.A(subChild.A());
+												subBuilder.Blocks.SetValue(subChild.GetValue());
 												MoveBuilder subResult = subBuilder.ProcessBlocks(def, ref state);
 												result.Moves.AddRange(subResult.Moves);
 												if (machineState.StopAt == int.MaxValue)
@@ -919,9 +919,9 @@ namespace MeshGeneration
 														{
 															continue;
 														}
-														foreach (global::MeshGeneration.b<ProgramBlock> labelTarget in Blocks.E())
+														foreach (Tree<ProgramBlock> labelTarget in Blocks.GetDescendants())
 														{
-															if (labelTarget.A().Name == condition.Labels[label])
+															if (labelTarget.GetValue().Name == condition.Labels[label])
 															{
 																if (condition.EvaluateCondition(condition.Expressions[label], state.Variables))
 																{
@@ -931,9 +931,9 @@ namespace MeshGeneration
 																{
 																	MoveBuilder branch = new MoveBuilder();
 																	branch.Stock = Stock;
-																	branch.Blocks.A(Blocks.B());
-																	branch.Blocks.A().Items = labelTarget.A().Items;
-																	branch.Blocks.A().Name = Blocks.A().Name;
+																	branch.Blocks.SetChildren(Blocks.GetChildren());
+																	branch.Blocks.GetValue().Items = labelTarget.GetValue().Items;
+																	branch.Blocks.GetValue().Name = Blocks.GetValue().Name;
 																	MoveBuilder branchResult = branch.ProcessBlocks(def, ref state);
 																	result.Moves.AddRange(branchResult.Moves);
 																	if (machineState.StopAt > 0)
@@ -958,9 +958,9 @@ namespace MeshGeneration
 													{
 														continue;
 													}
-													foreach (global::MeshGeneration.b<ProgramBlock> loopTarget in Blocks.E())
+													foreach (Tree<ProgramBlock> loopTarget in Blocks.GetDescendants())
 													{
-														if (loopTarget.A().Name != condition.Labels[0])
+														if (loopTarget.GetValue().Name != condition.Labels[0])
 														{
 															continue;
 														}
@@ -971,9 +971,9 @@ namespace MeshGeneration
 														{
 															MoveBuilder loopBranch = new MoveBuilder();
 															loopBranch.Stock = Stock;
-															loopBranch.Blocks.A(Blocks.B());
-															loopBranch.Blocks.A().Items = loopTarget.A().Items;
-															loopBranch.Blocks.A().Name = Blocks.A().Name;
+															loopBranch.Blocks.SetChildren(Blocks.GetChildren());
+															loopBranch.Blocks.GetValue().Items = loopTarget.GetValue().Items;
+															loopBranch.Blocks.GetValue().Name = Blocks.GetValue().Name;
 															MoveBuilder loopResult = loopBranch.ProcessBlocks(def, ref state);
 															result.Moves.AddRange(loopResult.Moves);
 															if (machineState.StopAt > 0)
@@ -3890,7 +3890,7 @@ namespace MeshGeneration
 
 		private class MachineState
 		{
-			internal global::MeshGeneration.a Block;
+			internal Evaluator Evaluator;
 
 			internal int LoopCount;
 			internal int StopAt;
@@ -3903,7 +3903,7 @@ namespace MeshGeneration
 			internal int MaxLoops = 999999;
 			internal MachineState(double angleFactor)
 			{
-				Block = new global::MeshGeneration.a(angleFactor, 1E-06);
+				Evaluator = new Evaluator(angleFactor, 1E-06);
 				LoopCount = 0;
 				StopAt = 0;
 				CurrentMarker = StringTable.Text0();
@@ -4335,7 +4335,7 @@ namespace MeshGeneration
 			}
 			// The expression is wrapped before evaluation. The result comes from the evaluator
 			// held in the static machine state, so `Run` must have been called first.
-			double result = machineState.Block.A(StringTable.Text7() + text + StringTable.Text6());
+			double result = machineState.Evaluator.Evaluate(StringTable.Text7() + text + StringTable.Text6());
 			return result;
 		}
 

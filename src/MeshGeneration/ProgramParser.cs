@@ -185,11 +185,11 @@ namespace MeshGeneration
             internal bool OneLine;
         }
 
-        internal static b<PathProcessor.ProgramBlock> Parse(string text, List<ncLexerEntry> lexer)
+        internal static Tree<PathProcessor.ProgramBlock> Parse(string text, List<ncLexerEntry> lexer)
         {
-            b<PathProcessor.ProgramBlock> root = new b<PathProcessor.ProgramBlock>(new PathProcessor.ProgramBlock());
-            b<PathProcessor.ProgramBlock> program = root;
-            List<PathProcessor.BlockItem> items = root.A().Items;
+            Tree<PathProcessor.ProgramBlock> root = new Tree<PathProcessor.ProgramBlock>(new PathProcessor.ProgramBlock());
+            Tree<PathProcessor.ProgramBlock> program = root;
+            List<PathProcessor.BlockItem> items = root.GetValue().Items;
             Stack<Frame> frames = new Stack<Frame>();
             bool cycle = false;
             int labels = 0;
@@ -226,11 +226,11 @@ namespace MeshGeneration
                             }
                             // An ELSE is a last label whose condition always holds.
                             condition.Expressions.Add(token.Cmd == Cmd.Else ? "1" : token.Text ?? string.Empty);
-                            b<PathProcessor.ProgramBlock> label = new b<PathProcessor.ProgramBlock>(new PathProcessor.ProgramBlock());
-                            label.A().Name = token.Cmd + ":" + (++labels);
-                            condition.Labels.Add(label.A().Name);
-                            program.B().Add(label);
-                            items = label.A().Items;
+                            Tree<PathProcessor.ProgramBlock> label = new Tree<PathProcessor.ProgramBlock>(new PathProcessor.ProgramBlock());
+                            label.GetValue().Name = token.Cmd + ":" + (++labels);
+                            condition.Labels.Add(label.GetValue().Name);
+                            program.GetChildren().Add(label);
+                            items = label.GetValue().Items;
                             continue;
                         case Cmd.EndIf:
                         case Cmd.EndWhile:
@@ -241,17 +241,17 @@ namespace MeshGeneration
                         case Cmd.SubProgram:
                             Build(items, pending, line, block, ref cycle);
                             pending.Clear();
-                            program = new b<PathProcessor.ProgramBlock>(new PathProcessor.ProgramBlock());
-                            program.A().Name = token.Text ?? string.Empty;
-                            root.B().Add(program);
-                            items = program.A().Items;
+                            program = new Tree<PathProcessor.ProgramBlock>(new PathProcessor.ProgramBlock());
+                            program.GetValue().Name = token.Text ?? string.Empty;
+                            root.GetChildren().Add(program);
+                            items = program.GetValue().Items;
                             frames.Clear();
                             continue;
                         case Cmd.SubProgramEnd:
                             Build(items, pending, line, block, ref cycle);
                             pending.Clear();
                             program = root;
-                            items = root.A().Items;
+                            items = root.GetValue().Items;
                             frames.Clear();
                             continue;
                     }

@@ -208,7 +208,7 @@ namespace MeshGeneration{
 				bool computeEdges = source.ComputeEdges;
 				if (computeEdges)
 				{
-					mesh.A(0.8f);
+					mesh.ComputeEdges(0.8f);
 				}
 				foreach (MeshTools.Triangle current2 in mesh.Triangles)
 				{
@@ -1357,7 +1357,7 @@ namespace MeshGeneration{
 					triangle.Vertex2 = new OpenTK.Vector3(-2.633975f, -3.5f, 5f);
 					triangle.ComputeNormal();
 					mesh.Triangles.Add(triangle.Copy());
-					mesh.A(0.95f);
+					mesh.ComputeEdges(0.95f);
 					foreach (MeshTools.Triangle current in mesh.Triangles)
 					{
 						this.FaceNormals.AddRange(Enumerable.Repeat<OpenTK.Vector3>(new OpenTK.Vector3((float)current.Normal[0], (float)current.Normal[1], (float)current.Normal[2]), 3));
@@ -1689,7 +1689,7 @@ namespace MeshGeneration{
 				if (flag2)
 				{
 					mesh = MeshTools.LoadMesh(tool.StlFileName, new ncPartPos());
-					mesh.A(0.8f);
+					mesh.ComputeEdges(0.8f);
 				}
 				else
 				{
@@ -1792,7 +1792,7 @@ namespace MeshGeneration{
 				if (flag15)
 				{
 					mesh = MeshTools.LoadMesh(holder.StlFileName, new ncPartPos());
-					mesh.A(0.8f);
+					mesh.ComputeEdges(0.8f);
 				}
 				else
 				{

@@ -5,32 +5,32 @@ namespace MeshGeneration
     /// <summary>
     /// A tree node: a value and its children.
     /// </summary>
-    internal class b<T>
+    internal class Tree<T>
     {
         private T value;
-        private List<b<T>> children = new List<b<T>>();
+        private List<Tree<T>> children = new List<Tree<T>>();
 
-        internal b(T value)
+        internal Tree(T value)
         {
             this.value = value;
         }
 
-        internal T A()
+        internal T GetValue()
         {
             return value;
         }
 
-        internal void A(T value)
+        internal void SetValue(T value)
         {
             this.value = value;
         }
 
-        internal void A(List<b<T>> children)
+        internal void SetChildren(List<Tree<T>> children)
         {
             this.children = children;
         }
 
-        internal List<b<T>> B()
+        internal List<Tree<T>> GetChildren()
         {
             return children;
         }
@@ -38,12 +38,12 @@ namespace MeshGeneration
         /// <summary>
         /// Every node below this one, depth first.
         /// </summary>
-        internal IEnumerable<b<T>> E()
+        internal IEnumerable<Tree<T>> GetDescendants()
         {
-            foreach (b<T> child in children)
+            foreach (Tree<T> child in children)
             {
                 yield return child;
-                foreach (b<T> node in child.E())
+                foreach (Tree<T> node in child.GetDescendants())
                 {
                     yield return node;
                 }

@@ -182,11 +182,11 @@ namespace RallanexAddon.Tests
                 t.ComputeNormal();
                 mesh.Triangles.Add(t);
             }
-            mesh.A(0.8f);
+            mesh.ComputeEdges(0.8f);
             Assert.Equal(12, mesh.Edges.Count);
             Assert.All(mesh.Edges, e => Assert.Equal(10, (e.End - e.Start).Length, 4));
             mesh.Triangles.RemoveAt(0);
-            mesh.A(0.8f);
+            mesh.ComputeEdges(0.8f);
             Assert.Equal(13, mesh.Edges.Count);
         }
     }

@@ -150,20 +150,20 @@ namespace RallanexAddon.Tests
         [Fact]
         public void EvaluatorKeepsPrecedenceComparesAndCallsFunctions()
         {
-            a evaluator = new a(Math.PI / 180, 1E-06);
-            Assert.Equal(-1, evaluator.A("1 + 2 * 3 - 2 ^ 3"));
-            Assert.Equal(-4, evaluator.A("-2^2"));
-            Assert.Equal(9, evaluator.A("[1 + 2] * (1 + 2)"));
-            Assert.Equal(1500, evaluator.A("1.5E3"));
-            Assert.Equal(1, evaluator.A("1 EQ 1.0000001"));
-            Assert.Equal(0, evaluator.A("1 <> 1.0000001"));
-            Assert.Equal(1, evaluator.A("2 >= 2 AND NOT 3 < 2 OR 0"));
-            Assert.Equal(0.5, evaluator.A("SIN[30]"), 12);
-            Assert.Equal(45, evaluator.A("ATAN[1]"), 12);
-            Assert.Equal(new double[] { 3, -3, 2, -2, 3 }, new[] { "ROUND[2.5]", "ROUND[-2.5]", "FIX[2.7]", "FUP[-2.7]", "SQRT[ABS[-9]]" }.Select(evaluator.A));
-            Assert.ThrowsAny<Exception>(() => evaluator.A("2 *"));
-            Assert.ThrowsAny<Exception>(() => evaluator.A("(2"));
-            Assert.ThrowsAny<Exception>(() => evaluator.A("#1"));
+            Evaluator evaluator = new Evaluator(Math.PI / 180, 1E-06);
+            Assert.Equal(-1, evaluator.Evaluate("1 + 2 * 3 - 2 ^ 3"));
+            Assert.Equal(-4, evaluator.Evaluate("-2^2"));
+            Assert.Equal(9, evaluator.Evaluate("[1 + 2] * (1 + 2)"));
+            Assert.Equal(1500, evaluator.Evaluate("1.5E3"));
+            Assert.Equal(1, evaluator.Evaluate("1 EQ 1.0000001"));
+            Assert.Equal(0, evaluator.Evaluate("1 <> 1.0000001"));
+            Assert.Equal(1, evaluator.Evaluate("2 >= 2 AND NOT 3 < 2 OR 0"));
+            Assert.Equal(0.5, evaluator.Evaluate("SIN[30]"), 12);
+            Assert.Equal(45, evaluator.Evaluate("ATAN[1]"), 12);
+            Assert.Equal(new double[] { 3, -3, 2, -2, 3 }, new[] { "ROUND[2.5]", "ROUND[-2.5]", "FIX[2.7]", "FUP[-2.7]", "SQRT[ABS[-9]]" }.Select(evaluator.Evaluate));
+            Assert.ThrowsAny<Exception>(() => evaluator.Evaluate("2 *"));
+            Assert.ThrowsAny<Exception>(() => evaluator.Evaluate("(2"));
+            Assert.ThrowsAny<Exception>(() => evaluator.Evaluate("#1"));
         }
 
         [Fact]
