@@ -61,7 +61,7 @@ namespace RallanexAddon
                 item.UpdateScale(view, scale, Width, Height);
                 Matrix4 transform = IsOverlay(item) ? item.TransformBy(view) * item.GetMatrix() : item.TransformBy(view);
                 Color fill = ToColor(item.FillColor);
-                if (item.Style != ToolpathScene.SceneObject.RenderStyle2.Outline)
+                if (item.Style != ToolpathScene.SceneObject.RenderStyle.Outline)
                 {
                     int[] faces = item.GetFaceIndices();
                     List<(float Depth, PointF[] Points, float Light)> triangles = new List<(float, PointF[], float)>();
@@ -72,7 +72,7 @@ namespace RallanexAddon
                         float light = normal.Length > 0 ? Math.Abs(normal.Z / normal.Length) : 1;
                         triangles.Add((p.Average(v => v.Z), p.Select(v => ToScreen(v, scale)).ToArray(), light));
                     }
-                    int alpha = item.Style == ToolpathScene.SceneObject.RenderStyle2.Transparent ? 96 : 255;
+                    int alpha = item.Style == ToolpathScene.SceneObject.RenderStyle.Transparent ? 96 : 255;
                     foreach (var triangle in triangles.OrderBy(t => t.Depth))
                     {
                         using (Brush brush = new SolidBrush(Color.FromArgb(alpha, (int)(fill.R * (0.5f + triangle.Light / 2)), (int)(fill.G * (0.5f + triangle.Light / 2)), (int)(fill.B * (0.5f + triangle.Light / 2)))))

@@ -240,7 +240,7 @@ namespace RallanexAddon
             MoveList.Items.Clear();
             foreach (ncMove move in Moves)
             {
-                MoveList.Items.Add(new ListViewItem(new[] { move.Line.ToString(), move.Type.ToString(), Format(move.P.X), Format(move.P.Y), Format(move.P.Z), Format(move.F), Format(move.ie), Format(move.Length), Format(move.MoveTime) }));
+                MoveList.Items.Add(new ListViewItem(new[] { move.Line.ToString(), move.Type.ToString(), Format(move.P.X), Format(move.P.Y), Format(move.P.Z), Format(move.F), Format(move.RadiusOffset), Format(move.Length), Format(move.MoveTime) }));
             }
             MoveList.EndUpdate();
             Totals.Text = string.Format(CultureInfo.InvariantCulture, "{0} moves, length {1}, time {2}", Moves.Count, Format(Moves.Sum(m => m.Length)), Format(Moves.Sum(m => m.MoveTime)));

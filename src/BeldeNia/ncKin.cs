@@ -94,11 +94,11 @@ namespace BeldeNia
     {
         /// <summary>
         /// Cuts an arc move into n linear pieces: in its plane about its centre C (CircularAPT
-        /// about the normal a), the third axis and the angles interpolated.
+        /// about the normal CustomPlane), the third axis and the angles interpolated.
         /// </summary>
         public static List<ncMove> PolygonizeArc(ncMove move, int n, bool flag)
         {
-            ncCoord normal = move.Type == ncMove.MoveType.CircularAPT ? move.a
+            ncCoord normal = move.Type == ncMove.MoveType.CircularAPT ? move.CustomPlane
                 : move.WorkPlane == ncMove.WorkingPlane.XZ ? new ncCoord(0, 1, 0)
                 : move.WorkPlane == ncMove.WorkingPlane.YZ ? new ncCoord(1, 0, 0)
                 : new ncCoord(0, 0, 1);

@@ -62,14 +62,14 @@ namespace BeldeNia
         public ncCoord A = new ncCoord();
         public ncCoord A0 = new ncCoord();
         public ncCoord C = new ncCoord();
-        public ncCoord a;
+        public ncCoord CustomPlane;
         public ncCoord KinCompensation = new ncCoord();
         public double R, F, S, Dcut, Dcut0, Length, MoveTime, ProgressTime, ProgressLength, Progress;
-        public double B, b, ic, ie;
+        public double StartParameter, EndParameter, RadiusOffset0, RadiusOffset;
         public string MoveGuid = string.Empty;
         public List<ncVar> Vars = new List<ncVar>();
-        internal MeshGeneration.PathProcessor.BevelState ig;
-        internal MeshGeneration.PathProcessor.BevelState ih;
+        internal MeshGeneration.PathProcessor.BevelState BevelStart;
+        internal MeshGeneration.PathProcessor.BevelState BevelEnd;
 
         public ncMove Clone()
         {
@@ -79,11 +79,11 @@ namespace BeldeNia
             move.A = A.Clone();
             move.A0 = A0.Clone();
             move.C = C.Clone();
-            move.a = a?.Clone();
+            move.CustomPlane = CustomPlane?.Clone();
             move.KinCompensation = KinCompensation.Clone();
             move.Vars = Vars.Select(v => v.Clone()).ToList();
-            move.ig = ig?.Clone2();
-            move.ih = ih?.Clone2();
+            move.BevelStart = BevelStart?.Clone();
+            move.BevelEnd = BevelEnd?.Clone();
             return move;
         }
     }
@@ -226,7 +226,7 @@ namespace BeldeNia
 
     public class ncPart
     {
-        // Numbered as ToolpathScene.SceneObject.RenderStyle2, which it is cast to.
+        // Numbered as ToolpathScene.SceneObject.RenderStyle, which it is cast to.
         public enum RenderStyle { Default, Outline, Filled, Transparent }
 
         public string StlFileName = string.Empty;

@@ -238,13 +238,13 @@ namespace MeshGeneration
 												// into the state.
 												if (move.ReturnToHome)
 												{
-													StartState homeState = state.Clone3();
-													homeState.Offset = new Vector32(0.0, 0.0, 0.0);
-													homeState.OffsetAngles = new Vector32(0.0, 0.0, 0.0);
+													StartState homeState = state.Clone();
+													homeState.Offset = new VectorExpression(0.0, 0.0, 0.0);
+													homeState.OffsetAngles = new VectorExpression(0.0, 0.0, 0.0);
 													move.MoveType = ncMove.MoveType.Rapid;
 													result.Moves.Add(move.ApplyState(ref homeState, def).ToMove());
-													state.End = homeState.End.Clone4();
-													state.EndAngles = homeState.EndAngles.Clone4();
+													state.End = homeState.End.Clone();
+													state.EndAngles = homeState.EndAngles.Clone();
 													state.MoveType = ncMove.MoveType.Rapid;
 												}
 												else if (move.Repeated)
@@ -259,7 +259,7 @@ namespace MeshGeneration
 													}
 													// A copy is expanded, so the command's own values
 													// stay as parsed for any later re-run of the block.
-													List<MoveCommand> cycleMoves = move.Clone3().ExpandCycle(ref state, def);
+													List<MoveCommand> cycleMoves = move.Clone().ExpandCycle(ref state, def);
 													foreach (MoveCommand cycleMove in cycleMoves)
 													{
 														result.Moves.Add(cycleMove.ToMove());
@@ -267,7 +267,7 @@ namespace MeshGeneration
 												}
 												else
 												{
-													result.Moves.Add(move.Clone3().ApplyState(ref state, def).ToMove());
+													result.Moves.Add(move.Clone().ApplyState(ref state, def).ToMove());
 												}
 												break;
 											case ncMove.MoveType.CircularCW:
@@ -276,7 +276,7 @@ namespace MeshGeneration
 												// Arcs need `ApplyState` first, so that start, end
 												// and center are final before `ComputeArcMove` fixes
 												// the radius and length.
-												result.Moves.Add(move.Clone3().ApplyState(ref state, def).ComputeArcMove(def).ToMove());
+												result.Moves.Add(move.Clone().ApplyState(ref state, def).ComputeArcMove(def).ToMove());
 												break;
 										}
 										// After this move is emitted, the previous move's end
@@ -289,23 +289,23 @@ namespace MeshGeneration
 											{
 												ncMove last = result.Moves.Last();
 												ncMove previous = result.Moves[result.Moves.Count - 2];
-												previous.ih.Mode = BevelState.BevelMode.Pending;
+												previous.BevelEnd.Mode = BevelState.BevelMode.Pending;
 												if (last.Type == ncMove.MoveType.Rapid || last.Type == ncMove.MoveType.Linear)
 												{
 													// The 1.5707963… constant is π/2, so a line's bevel
 													// is perpendicular to its heading, matching the
 													// tangent rule in `ApplyBevel`.
-													previous.ih.AngleB = Math.Atan2(last.P.Y - last.P0.Y, last.P.X - last.P0.X) + 1.5707963267948966;
+													previous.BevelEnd.AngleB = Math.Atan2(last.P.Y - last.P0.Y, last.P.X - last.P0.X) + 1.5707963267948966;
 												}
 												else if (last.Type == ncMove.MoveType.CircularCW)
 												{
-													previous.ih.AngleB = Math.Atan2(last.P0.Y - last.C.Y, last.P0.X - last.C.X);
+													previous.BevelEnd.AngleB = Math.Atan2(last.P0.Y - last.C.Y, last.P0.X - last.C.X);
 												}
 												else if (last.Type == ncMove.MoveType.CircularCCW)
 												{
-													previous.ih.AngleB = Math.Atan2(last.C.Y - last.P0.Y, last.C.X - last.P0.X);
+													previous.BevelEnd.AngleB = Math.Atan2(last.C.Y - last.P0.Y, last.C.X - last.P0.X);
 												}
-												last.ig = previous.ih.Clone2();
+												last.BevelStart = previous.BevelEnd.Clone();
 											}
 											catch
 											{
@@ -333,41 +333,41 @@ namespace MeshGeneration
 													// straight to home without `ApplyState`, so no
 													// offsets, scaling or rotation apply, and its
 													// length is taken here.
-													MoveCommand homeMove = state.Clone3();
+													MoveCommand homeMove = state.Clone();
 													homeMove.MoveType = ncMove.MoveType.Rapid;
-													homeMove.Start = homeMove.End.Clone4();
-													homeMove.StartAngles = homeMove.EndAngles.Clone4();
-													homeMove.End = new Vector32(def.HomePosXYZ.X * def.ConversionFactorX, def.HomePosXYZ.Y * def.ConversionFactorY, def.HomePosXYZ.Z * def.ConversionFactorZ);
-													homeMove.EndAngles = new Vector32(def.HomePosABC.X * def.ConversionFactorA * Math.PI / 180.0, def.HomePosABC.Y * def.ConversionFactorB * Math.PI / 180.0, def.HomePosABC.Z * def.ConversionFactorC * Math.PI / 180.0);
+													homeMove.Start = homeMove.End.Clone();
+													homeMove.StartAngles = homeMove.EndAngles.Clone();
+													homeMove.End = new VectorExpression(def.HomePosXYZ.X * def.ConversionFactorX, def.HomePosXYZ.Y * def.ConversionFactorY, def.HomePosXYZ.Z * def.ConversionFactorZ);
+													homeMove.EndAngles = new VectorExpression(def.HomePosABC.X * def.ConversionFactorA * Math.PI / 180.0, def.HomePosABC.Y * def.ConversionFactorB * Math.PI / 180.0, def.HomePosABC.Z * def.ConversionFactorC * Math.PI / 180.0);
 													homeMove.Length = Math.Sqrt(Math.Pow(homeMove.End.X - homeMove.Start.X, 2.0) + Math.Pow(homeMove.End.Y - homeMove.Start.Y, 2.0) + Math.Pow(homeMove.End.Z - homeMove.Start.Z, 2.0));
 													result.Moves.Add(homeMove.ToMove());
-													state.End = homeMove.End.Clone4();
-													state.EndAngles = homeMove.EndAngles.Clone4();
+													state.End = homeMove.End.Clone();
+													state.EndAngles = homeMove.EndAngles.Clone();
 													break;
 												}
 											case HomeCommand.HomeAction.GoViaPoint:
 												{
 													state.Line = item.Line;
 													state.Block = item.Line;
-													MoveCommand viaMove = state.Clone3();
+													MoveCommand viaMove = state.Clone();
 													viaMove.MoveType = ncMove.MoveType.Rapid;
-													viaMove.Start = viaMove.End.Clone4();
-													viaMove.StartAngles = viaMove.EndAngles.Clone4();
-													viaMove.End = new Vector32(home.ViaPoint.X, home.ViaPoint.Y, home.ViaPoint.Z);
-													viaMove.EndAngles = new Vector32(home.EndPoint.X, home.EndPoint.Y, home.EndPoint.Z);
+													viaMove.Start = viaMove.End.Clone();
+													viaMove.StartAngles = viaMove.EndAngles.Clone();
+													viaMove.End = new VectorExpression(home.ViaPoint.X, home.ViaPoint.Y, home.ViaPoint.Z);
+													viaMove.EndAngles = new VectorExpression(home.EndPoint.X, home.EndPoint.Y, home.EndPoint.Z);
 													// The via point goes through `ApplyState` and so
 													// gets offsets. The return leg to home does not.
 													result.Moves.Add(viaMove.ApplyState(ref state, def).ToMove());
-													MoveCommand returnMove = state.Clone3();
+													MoveCommand returnMove = state.Clone();
 													returnMove.MoveType = ncMove.MoveType.Rapid;
-													returnMove.Start = returnMove.End.Clone4();
-													returnMove.StartAngles = returnMove.EndAngles.Clone4();
-													returnMove.End = new Vector32(def.HomePosXYZ.X * def.ConversionFactorX, def.HomePosXYZ.Y * def.ConversionFactorY, def.HomePosXYZ.Z * def.ConversionFactorZ);
-													returnMove.EndAngles = new Vector32(def.HomePosABC.X * def.ConversionFactorA * Math.PI / 180.0, def.HomePosABC.Y * def.ConversionFactorB * Math.PI / 180.0, def.HomePosABC.Z * def.ConversionFactorC * Math.PI / 180.0);
+													returnMove.Start = returnMove.End.Clone();
+													returnMove.StartAngles = returnMove.EndAngles.Clone();
+													returnMove.End = new VectorExpression(def.HomePosXYZ.X * def.ConversionFactorX, def.HomePosXYZ.Y * def.ConversionFactorY, def.HomePosXYZ.Z * def.ConversionFactorZ);
+													returnMove.EndAngles = new VectorExpression(def.HomePosABC.X * def.ConversionFactorA * Math.PI / 180.0, def.HomePosABC.Y * def.ConversionFactorB * Math.PI / 180.0, def.HomePosABC.Z * def.ConversionFactorC * Math.PI / 180.0);
 													returnMove.Length = Math.Sqrt(Math.Pow(returnMove.End.X - returnMove.Start.X, 2.0) + Math.Pow(returnMove.End.Y - returnMove.Start.Y, 2.0) + Math.Pow(returnMove.End.Z - returnMove.Start.Z, 2.0));
 													result.Moves.Add(returnMove.ToMove());
-													state.End = returnMove.End.Clone4();
-													state.EndAngles = returnMove.EndAngles.Clone4();
+													state.End = returnMove.End.Clone();
+													state.EndAngles = returnMove.EndAngles.Clone();
 													break;
 												}
 										}
@@ -542,7 +542,7 @@ namespace MeshGeneration
 									if (state.WorkPlane != ncMove.WorkingPlane.XY)
 									{
 										state.Angle = 0.0;
-										state.Center = new Vector32(0.0, 0.0, 0.0);
+										state.Center = new VectorExpression(0.0, 0.0, 0.0);
 										state.WorkPlane = ncMove.WorkingPlane.XY;
 									}
 									continue;
@@ -550,7 +550,7 @@ namespace MeshGeneration
 									if (state.WorkPlane != ncMove.WorkingPlane.XZ)
 									{
 										state.Angle = 0.0;
-										state.Center = new Vector32(0.0, 0.0, 0.0);
+										state.Center = new VectorExpression(0.0, 0.0, 0.0);
 										state.WorkPlane = ncMove.WorkingPlane.XZ;
 									}
 									continue;
@@ -558,7 +558,7 @@ namespace MeshGeneration
 									if (state.WorkPlane != ncMove.WorkingPlane.YZ)
 									{
 										state.Angle = 0.0;
-										state.Center = new Vector32(0.0, 0.0, 0.0);
+										state.Center = new VectorExpression(0.0, 0.0, 0.0);
 										state.WorkPlane = ncMove.WorkingPlane.YZ;
 									}
 									continue;
@@ -653,8 +653,8 @@ namespace MeshGeneration
 										// Table 0 is switched on and the total offset is rebuilt
 										// as the sum of every active table.
 										def.OffsetTables[0].Active = true;
-										state.Offset = new Vector32(0.0, 0.0, 0.0);
-										state.OffsetAngles = new Vector32(0.0, 0.0, 0.0);
+										state.Offset = new VectorExpression(0.0, 0.0, 0.0);
+										state.OffsetAngles = new VectorExpression(0.0, 0.0, 0.0);
 										for (int table = 0; table < def.OffsetTables.Count; table++)
 										{
 											if (def.OffsetTables[table].Active)
@@ -686,8 +686,8 @@ namespace MeshGeneration
 												def.OffsetTables[other].Active = false;
 											}
 											def.OffsetTables[offsetSelect.Index].Active = true;
-											state.Offset = new Vector32(0.0, 0.0, 0.0);
-											state.OffsetAngles = new Vector32(0.0, 0.0, 0.0);
+											state.Offset = new VectorExpression(0.0, 0.0, 0.0);
+											state.OffsetAngles = new VectorExpression(0.0, 0.0, 0.0);
 											for (int active = 0; active < def.OffsetTables.Count; active++)
 											{
 												if (def.OffsetTables[active].Active)
@@ -718,15 +718,15 @@ namespace MeshGeneration
 										// same frame as resolved end points.
 										if (state.Scale == null)
 										{
-											state.Scale = new Vector32(1.0, 1.0, 1.0);
-											state.Pivot = new Vector32(0.0, 0.0, 0.0);
+											state.Scale = new VectorExpression(1.0, 1.0, 1.0);
+											state.Pivot = new VectorExpression(0.0, 0.0, 0.0);
 										}
 										// A later change of offset does not move an existing
 										// pivot.
 										state.Pivot.X = scale.Origin.X * def.ConversionFactorX + state.ReferenceShift.X + state.Offset.X;
 										state.Pivot.Y = scale.Origin.Y * def.ConversionFactorY + state.ReferenceShift.Y + state.Offset.Y;
 										state.Pivot.Z = scale.Origin.Z * def.ConversionFactorZ + state.ReferenceShift.Z + state.Offset.Z;
-										state.Scale = scale.Scale.Clone4();
+										state.Scale = scale.Scale.Clone();
 									}
 									continue;
 								case BlockItem.CommandKind.Rotation:
@@ -802,7 +802,7 @@ namespace MeshGeneration
 												{
 													if (first)
 													{
-														startAngle = subMove.ig.AngleA;
+														startAngle = subMove.BevelStart.AngleA;
 														first = false;
 													}
 													totalLength += subMove.Length;
@@ -812,9 +812,9 @@ namespace MeshGeneration
 												foreach (ncMove bevelMove in namedResult.Moves)
 												{
 													runningLength += bevelMove.Length;
-													bevelMove.ig.AngleA = previousAngle;
-													bevelMove.ih.AngleA = startAngle + runningLength / totalLength * (targetAngle - startAngle);
-													previousAngle = bevelMove.ih.AngleA;
+													bevelMove.BevelStart.AngleA = previousAngle;
+													bevelMove.BevelEnd.AngleA = startAngle + runningLength / totalLength * (targetAngle - startAngle);
+													previousAngle = bevelMove.BevelEnd.AngleA;
 												}
 												// The final interpolated angle becomes modal, so the
 												// following moves continue from it.
@@ -905,7 +905,7 @@ namespace MeshGeneration
 										{
 											continue;
 										}
-										switch (condition.Kind2)
+										switch (condition.ConditionType)
 										{
 											case ConditionCommand.ConditionKind.ForEachLabel:
 												{
@@ -1041,13 +1041,13 @@ namespace MeshGeneration
 			/// </summary>
 			internal BevelState()
 			{
-				AngleA = Math.Sqrt(-1.0);
-				AngleB = Math.Sqrt(-1.0);
+				AngleA = double.NaN;
+				AngleB = double.NaN;
 				Mode = BevelMode.Default;
 				Locked = false;
 			}
 
-			internal BevelState Clone2()
+			internal BevelState Clone()
 			{
 				BevelState clone = (BevelState)MemberwiseClone();
 				return clone;
@@ -1077,12 +1077,12 @@ namespace MeshGeneration
 			{
 				Depth = new ValueExpression();
 				Mode = CycleMode.None;
-				RetractHeight = Math.Sqrt(-1.0);
-				Reference = Math.Sqrt(-1.0);
+				RetractHeight = double.NaN;
+				Reference = double.NaN;
 				Increment = new ValueExpression(1.0);
 			}
 
-			internal CycleState Clone2()
+			internal CycleState Clone()
 			{
 				CycleState clone = (CycleState)MemberwiseClone();
 				clone.Depth = new ValueExpression(Depth.Value, Depth.Source);
@@ -1164,14 +1164,14 @@ namespace MeshGeneration
 
 		internal class StartState : MoveCommand
 		{
-			internal Vector32 Scale;
-			internal Vector32 Pivot;
-			internal Vector32 ReferenceShift = new Vector32();
-			internal Vector32 ReferenceAngles = new Vector32();
-			internal Vector32 Offset = new Vector32();
-			internal Vector32 OffsetAngles = new Vector32();
+			internal VectorExpression Scale;
+			internal VectorExpression Pivot;
+			internal VectorExpression ReferenceShift = new VectorExpression();
+			internal VectorExpression ReferenceAngles = new VectorExpression();
+			internal VectorExpression Offset = new VectorExpression();
+			internal VectorExpression OffsetAngles = new VectorExpression();
 			internal double Angle = 0.0;
-			internal Vector32 Center = new Vector32(0.0, 0.0, 0.0);
+			internal VectorExpression Center = new VectorExpression(0.0, 0.0, 0.0);
 
 			/// <summary>
 			/// The start point is the machine home, converted to working units and radians. Offsets
@@ -1197,16 +1197,16 @@ namespace MeshGeneration
 				ModeSelector = new ValueExpression(0.0);
 				if (def.ReferenceShift.Active)
 				{
-					ReferenceShift = new Vector32(def.ReferenceShift.XYZ.X, def.ReferenceShift.XYZ.Y, def.ReferenceShift.XYZ.Z);
-					ReferenceAngles = new Vector32(def.ReferenceShift.ABC.X, def.ReferenceShift.ABC.Y, def.ReferenceShift.ABC.Z);
+					ReferenceShift = new VectorExpression(def.ReferenceShift.XYZ.X, def.ReferenceShift.XYZ.Y, def.ReferenceShift.XYZ.Z);
+					ReferenceAngles = new VectorExpression(def.ReferenceShift.ABC.X, def.ReferenceShift.ABC.Y, def.ReferenceShift.ABC.Z);
 				}
 				else
 				{
-					ReferenceShift = new Vector32(0.0, 0.0, 0.0);
-					ReferenceAngles = new Vector32(0.0, 0.0, 0.0);
+					ReferenceShift = new VectorExpression(0.0, 0.0, 0.0);
+					ReferenceAngles = new VectorExpression(0.0, 0.0, 0.0);
 				}
-				Offset = new Vector32(0.0, 0.0, 0.0);
-				OffsetAngles = new Vector32(0.0, 0.0, 0.0);
+				Offset = new VectorExpression(0.0, 0.0, 0.0);
+				OffsetAngles = new VectorExpression(0.0, 0.0, 0.0);
 				for (int i = 0; i < def.OffsetTables.Count; i++)
 				{
 					if (def.OffsetTables[i].Active)
@@ -1219,10 +1219,10 @@ namespace MeshGeneration
 						OffsetAngles.Z += def.OffsetTables[i].ABC.Clone().Z;
 					}
 				}
-				Start = End.Clone4();
-				StartAngles = EndAngles.Clone4();
+				Start = End.Clone();
+				StartAngles = EndAngles.Clone();
 				Angle = 0.0;
-				Center = new Vector32(0.0, 0.0, 0.0);
+				Center = new VectorExpression(0.0, 0.0, 0.0);
 				XyzRelative = def.XYZRelative;
 				ArcMode = def.IJKType;
 				AbcRelative = def.ABCRelative;
@@ -1260,28 +1260,28 @@ namespace MeshGeneration
 			/// This is a deep copy of every mutable vector, expression, bevel and variable, so the
 			/// copy and the original can be changed independently.
 			/// </summary>
-			internal new StartState Clone3()
+			internal new StartState Clone()
 			{
 				StartState clone = (StartState)MemberwiseClone();
-				clone.End = End.Clone4();
-				clone.EndAngles = EndAngles.Clone4();
-				clone.ArcCenter = ArcCenter.Clone4();
+				clone.End = End.Clone();
+				clone.EndAngles = EndAngles.Clone();
+				clone.ArcCenter = ArcCenter.Clone();
 				clone.Radius = new ValueExpression(Radius.Value, Radius.Source);
 				clone.Feed = new ValueExpression(Feed.Value, Feed.Source);
 				clone.Speed = new ValueExpression(Speed.Value, Speed.Source);
-				clone.ReferenceShift = ReferenceShift.Clone4();
-				clone.ReferenceAngles = ReferenceAngles.Clone4();
-				clone.Offset = Offset.Clone4();
-				clone.OffsetAngles = OffsetAngles.Clone4();
-				clone.Start = Start.Clone4();
-				clone.StartAngles = StartAngles.Clone4();
+				clone.ReferenceShift = ReferenceShift.Clone();
+				clone.ReferenceAngles = ReferenceAngles.Clone();
+				clone.Offset = Offset.Clone();
+				clone.OffsetAngles = OffsetAngles.Clone();
+				clone.Start = Start.Clone();
+				clone.StartAngles = StartAngles.Clone();
 				if (clone.Scale != null)
 				{
-					clone.Scale = Scale.Clone4();
+					clone.Scale = Scale.Clone();
 				}
 				if (clone.Pivot != null)
 				{
-					clone.Pivot = Pivot.Clone4();
+					clone.Pivot = Pivot.Clone();
 				}
 				if (clone.ModeSelector != null)
 				{
@@ -1290,8 +1290,8 @@ namespace MeshGeneration
 				// Bevel states are copied only as a pair, keyed on `BevelEnd`.
 				if (BevelEnd != null)
 				{
-					clone.BevelStart = BevelStart.Clone2();
-					clone.BevelEnd = BevelEnd.Clone2();
+					clone.BevelStart = BevelStart.Clone();
+					clone.BevelEnd = BevelEnd.Clone();
 				}
 				clone.Variables = new List<ncVar>();
 				foreach (ncVar variable in Variables)
@@ -1305,12 +1305,12 @@ namespace MeshGeneration
 		internal class MoveCommand : BlockItem
 		{
 			internal ncMove.MoveType MoveType = ncMove.MoveType.Undefined;
-			internal Vector32 End = new Vector32();
-			internal Vector32 EndAngles = new Vector32();
-			internal Vector32 ArcCenter = new Vector32();
+			internal VectorExpression End = new VectorExpression();
+			internal VectorExpression EndAngles = new VectorExpression();
+			internal VectorExpression ArcCenter = new VectorExpression();
 			internal ValueExpression Radius = new ValueExpression();
-			internal Vector32 Start = new Vector32();
-			internal Vector32 StartAngles = new Vector32();
+			internal VectorExpression Start = new VectorExpression();
+			internal VectorExpression StartAngles = new VectorExpression();
 			internal ValueExpression Feed = new ValueExpression();
 			internal ValueExpression Speed = new ValueExpression();
 			internal double Length = 0.0;
@@ -1323,7 +1323,7 @@ namespace MeshGeneration
 			internal ValueExpression ModeSelector;
 			internal ncMove.KinMode KinMode;
 			internal ncMove.KinDefinition KinDefinition;
-			internal Vector32 CustomPlane;
+			internal VectorExpression CustomPlane;
 			internal BevelState BevelStart;
 			internal BevelState BevelEnd;
 			internal ncMove.MaterialSide Side = ncMove.MaterialSide.None;
@@ -1356,29 +1356,29 @@ namespace MeshGeneration
 				Repeated = repeated;
 			}
 
-			internal MoveCommand Clone3()
+			internal MoveCommand Clone()
 			{
 				MoveCommand clone = (MoveCommand)MemberwiseClone();
-				clone.End = End.Clone4();
-				clone.EndAngles = EndAngles.Clone4();
-				clone.ArcCenter = ArcCenter.Clone4();
+				clone.End = End.Clone();
+				clone.EndAngles = EndAngles.Clone();
+				clone.ArcCenter = ArcCenter.Clone();
 				clone.Radius = new ValueExpression(Radius.Value, Radius.Source);
 				clone.Feed = new ValueExpression(Feed.Value, Feed.Source);
 				clone.Speed = new ValueExpression(Speed.Value, Speed.Source);
-				clone.Start = Start.Clone4();
-				clone.StartAngles = StartAngles.Clone4();
+				clone.Start = Start.Clone();
+				clone.StartAngles = StartAngles.Clone();
 				if (clone.ModeSelector != null)
 				{
 					clone.ModeSelector = new ValueExpression(ModeSelector.Value, ModeSelector.Source);
 				}
 				if (BevelEnd != null)
 				{
-					clone.BevelStart = BevelStart.Clone2();
-					clone.BevelEnd = BevelEnd.Clone2();
+					clone.BevelStart = BevelStart.Clone();
+					clone.BevelEnd = BevelEnd.Clone();
 				}
 				if (Cycle != null)
 				{
-					clone.Cycle = Cycle.Clone2();
+					clone.Cycle = Cycle.Clone();
 				}
 				clone.Variables = new List<ncVar>();
 				foreach (ncVar variable in Variables)
@@ -1415,21 +1415,21 @@ namespace MeshGeneration
 				move.ToolNb = ToolNumber;
 				if (CustomPlane != null)
 				{
-					move.a = new ncCoord(CustomPlane.X, CustomPlane.Y, CustomPlane.Z);
+					move.CustomPlane = new ncCoord(CustomPlane.X, CustomPlane.Y, CustomPlane.Z);
 				}
 				else
 				{
-					move.a = null;
+					move.CustomPlane = null;
 				}
 				if (BevelEnd != null)
 				{
-					move.ig = BevelStart.Clone2();
-					move.ih = BevelEnd.Clone2();
+					move.BevelStart = BevelStart.Clone();
+					move.BevelEnd = BevelEnd.Clone();
 				}
 				else
 				{
-					move.ig = null;
-					move.ih = null;
+					move.BevelStart = null;
+					move.BevelEnd = null;
 				}
 				move.MatSide = Side;
 				move.Vars = new List<ncVar>();
@@ -1500,7 +1500,7 @@ namespace MeshGeneration
 				// Variables linked to axes are refreshed from the new end, so the next block's
 				// expressions see the new position.
 				UpdateVariables(state);
-				return Clone3();
+				return Clone();
 			}
 
 			/// <summary>
@@ -1865,7 +1865,7 @@ namespace MeshGeneration
 					MoveType = ncMove.MoveType.Linear;
 					Length = Math.Sqrt(Math.Pow(End.X - Start.X, 2.0) + Math.Pow(End.Y - Start.Y, 2.0) + Math.Pow(End.Z - Start.Z, 2.0));
 				}
-				return Clone3();
+				return Clone();
 			}
 
 			/// <summary>
@@ -1945,7 +1945,7 @@ namespace MeshGeneration
 				// gives no moves.
 				for (int i = 0; (double)i < Cycle.Increment.Value; i++)
 				{
-					StartState stepState = state.Clone3();
+					StartState stepState = state.Clone();
 					MoveCommand step = new MoveCommand(Line, Block, ncMove.MoveType.Rapid);
 					if (state.WorkPlane == ncMove.WorkingPlane.XY)
 					{
@@ -2063,7 +2063,7 @@ namespace MeshGeneration
 					list.Add(step);
 					// The caller's state continues from the last step, with the tool-axis height
 					// taken from the final move.
-					state = stepState.Clone3();
+					state = stepState.Clone();
 					if (state.WorkPlane == ncMove.WorkingPlane.XY)
 					{
 						state.End.Z = step.End.Z;
@@ -2089,8 +2089,8 @@ namespace MeshGeneration
 
 			private void StoreState(ref StartState state, ncMachineDef def)
 			{
-				state.End = End.Clone4();
-				state.EndAngles = EndAngles.Clone4();
+				state.End = End.Clone();
+				state.EndAngles = EndAngles.Clone();
 				if (state.KinMode == ncMove.KinMode.Bevel)
 				{
 					state.BevelEnd.AngleB = BevelEnd.AngleB;
@@ -2105,7 +2105,7 @@ namespace MeshGeneration
 				{
 					if (state.WorkPlane == ncMove.WorkingPlane.XY)
 					{
-						state.ArcCenter = ArcCenter.Clone4();
+						state.ArcCenter = ArcCenter.Clone();
 						double distance = Math.Sqrt(Math.Pow(ArcCenter.X - state.Center.X, 2.0) + Math.Pow(ArcCenter.Y - state.Center.Y, 2.0));
 						double angle = Math.Atan2(ArcCenter.Y - state.Center.Y, ArcCenter.X - state.Center.X);
 						state.ArcCenter.X = state.Center.X + distance * Math.Cos(angle - state.Angle);
@@ -2113,7 +2113,7 @@ namespace MeshGeneration
 					}
 					else if (state.WorkPlane == ncMove.WorkingPlane.XZ)
 					{
-						state.ArcCenter = ArcCenter.Clone4();
+						state.ArcCenter = ArcCenter.Clone();
 						double distance = Math.Sqrt(Math.Pow(ArcCenter.X - state.Center.X, 2.0) + Math.Pow(ArcCenter.Z - state.Center.Z, 2.0));
 						double angle = Math.Atan2(ArcCenter.Z - state.Center.Z, ArcCenter.X - state.Center.X);
 						state.ArcCenter.X = state.Center.X + distance * Math.Cos(angle - state.Angle);
@@ -2121,7 +2121,7 @@ namespace MeshGeneration
 					}
 					else if (state.WorkPlane == ncMove.WorkingPlane.YZ)
 					{
-						state.ArcCenter = ArcCenter.Clone4();
+						state.ArcCenter = ArcCenter.Clone();
 						double distance = Math.Sqrt(Math.Pow(ArcCenter.Y - state.Center.Y, 2.0) + Math.Pow(ArcCenter.Z - state.Center.Z, 2.0));
 						double angle = Math.Atan2(ArcCenter.Z - state.Center.Z, ArcCenter.Y - state.Center.Y);
 						state.ArcCenter.Y = state.Center.Y + distance * Math.Cos(angle - state.Angle);
@@ -2132,7 +2132,7 @@ namespace MeshGeneration
 				{
 					// In every other mode the stored center and radius are cleared, so an arc
 					// never inherits a center from the previous block.
-					state.ArcCenter = new Vector32();
+					state.ArcCenter = new VectorExpression();
 				}
 				if (def.IJKType == ncMove.ArcType.IJKPersistent)
 				{
@@ -2167,16 +2167,16 @@ namespace MeshGeneration
 			/// </summary>
 			private void DetectArcMode(ref StartState state, ncMachineDef def)
 			{
-				MoveCommand current = Clone3();
-				StartState probe = state.Clone3();
-				MoveCommand absolute = current.Clone3();
+				MoveCommand current = Clone();
+				StartState probe = state.Clone();
+				MoveCommand absolute = current.Clone();
 				probe.ArcMode = ncMove.ArcType.Absolute;
 				absolute.ResolveCenter(probe, def);
-				Vector32 absoluteCenter = absolute.ArcCenter.Clone4();
-				MoveCommand relative = current.Clone3();
+				VectorExpression absoluteCenter = absolute.ArcCenter.Clone();
+				MoveCommand relative = current.Clone();
 				probe.ArcMode = ncMove.ArcType.Relative;
 				relative.ResolveCenter(probe, def);
-				Vector32 relativeCenter = relative.ArcCenter.Clone4();
+				VectorExpression relativeCenter = relative.ArcCenter.Clone();
 				double absoluteStart = 0.0;
 				double absoluteEnd = 0.0;
 				double relativeStart = 0.0;
@@ -2314,11 +2314,11 @@ namespace MeshGeneration
 
 			private void SetStart(ref StartState state)
 			{
-				Start = state.End.Clone4();
-				StartAngles = state.EndAngles.Clone4();
+				Start = state.End.Clone();
+				StartAngles = state.EndAngles.Clone();
 				if (state.KinMode == ncMove.KinMode.Bevel)
 				{
-					BevelStart = state.BevelStart.Clone2();
+					BevelStart = state.BevelStart.Clone();
 					// A locked bevel starts at its own end angles instead of the angles carried
 					// over from the previous move.
 					if (BevelEnd.Locked)
@@ -2956,7 +2956,7 @@ namespace MeshGeneration
 				// The center is cleared so that `ResolveCenter` falls back to the start point. The
 				// radius found above then drives the later center construction in
 				// `ComputeArcMove`.
-				ArcCenter = new Vector32();
+				ArcCenter = new VectorExpression();
 				ResolveCenter(state, def);
 				ComputeArcLength(drawCircle: true);
 			}
@@ -2984,7 +2984,7 @@ namespace MeshGeneration
 				End.Z = state.End.Z;
 				// Radius is reset to NaN so that `ComputeArcMove` derives it from the center
 				// rather than reusing the sweep value.
-				Radius.Value = Math.Sqrt(-1.0);
+				Radius.Value = double.NaN;
 				ResolveCenter(state, def);
 				ComputeArcLength(drawCircle: true);
 			}
@@ -3091,20 +3091,20 @@ namespace MeshGeneration
 					height = Start.Z - End.Z;
 					// In-plane radius vectors are built at the start height so the axial drop does
 					// not count toward the radius. The drop is carried separately in `height`.
-					startRadius = new Vector(new Vector32(ArcCenter.X, ArcCenter.Y, Start.Z), Start);
-					endRadius = new Vector(new Vector32(ArcCenter.X, ArcCenter.Y, Start.Z), new Vector32(End.X, End.Y, Start.Z));
+					startRadius = new Vector(new VectorExpression(ArcCenter.X, ArcCenter.Y, Start.Z), Start);
+					endRadius = new Vector(new VectorExpression(ArcCenter.X, ArcCenter.Y, Start.Z), new VectorExpression(End.X, End.Y, Start.Z));
 				}
 				else if (WorkPlane == ncMove.WorkingPlane.XZ)
 				{
 					height = Start.Y - End.Y;
-					startRadius = new Vector(new Vector32(ArcCenter.X, Start.Y, ArcCenter.Z), Start);
-					endRadius = new Vector(new Vector32(ArcCenter.X, Start.Y, ArcCenter.Z), new Vector32(End.X, Start.Y, End.Z));
+					startRadius = new Vector(new VectorExpression(ArcCenter.X, Start.Y, ArcCenter.Z), Start);
+					endRadius = new Vector(new VectorExpression(ArcCenter.X, Start.Y, ArcCenter.Z), new VectorExpression(End.X, Start.Y, End.Z));
 				}
 				else if (WorkPlane == ncMove.WorkingPlane.YZ)
 				{
 					height = Start.X - End.X;
-					startRadius = new Vector(new Vector32(Start.X, ArcCenter.Y, ArcCenter.Z), Start);
-					endRadius = new Vector(new Vector32(Start.X, ArcCenter.Y, ArcCenter.Z), new Vector32(Start.X, End.Y, End.Z));
+					startRadius = new Vector(new VectorExpression(Start.X, ArcCenter.Y, ArcCenter.Z), Start);
+					endRadius = new Vector(new VectorExpression(Start.X, ArcCenter.Y, ArcCenter.Z), new VectorExpression(Start.X, End.Y, End.Z));
 				}
 				else if (WorkPlane == ncMove.WorkingPlane.CUSTOM)
 				{
@@ -3118,15 +3118,15 @@ namespace MeshGeneration
 				};
 				if (WorkPlane == ncMove.WorkingPlane.XY)
 				{
-					normal = new Vector(new Vector32(0.0, 0.0, 0.0), new Vector32(0.0, 0.0, 1.0));
+					normal = new Vector(new VectorExpression(0.0, 0.0, 0.0), new VectorExpression(0.0, 0.0, 1.0));
 				}
 				else if (WorkPlane == ncMove.WorkingPlane.XZ)
 				{
-					normal = new Vector(new Vector32(0.0, 0.0, 0.0), new Vector32(0.0, 1.0, 0.0));
+					normal = new Vector(new VectorExpression(0.0, 0.0, 0.0), new VectorExpression(0.0, 1.0, 0.0));
 				}
 				else if (WorkPlane == ncMove.WorkingPlane.YZ)
 				{
-					normal = new Vector(new Vector32(0.0, 0.0, 0.0), new Vector32(1.0, 0.0, 0.0));
+					normal = new Vector(new VectorExpression(0.0, 0.0, 0.0), new VectorExpression(1.0, 0.0, 0.0));
 				}
 				if (Vector.Magnitude(Vector.Normalize(normal)) != 0.0)
 				{
@@ -3138,7 +3138,7 @@ namespace MeshGeneration
 					// The normal is flipped so it always points toward the positive octant. This
 					// makes the sign of the local angle agree with the clockwise or
 					// counter-clockwise sense whichever axis order the plane uses.
-					double orientation = Vector.Dot(new Vector(new Vector32(1.0, 1.0, 1.0)), normal);
+					double orientation = Vector.Dot(new Vector(new VectorExpression(1.0, 1.0, 1.0)), normal);
 					if (orientation < 0.0)
 					{
 						axisZ = Vector.Scale(axisZ, -1.0);
@@ -3225,8 +3225,8 @@ namespace MeshGeneration
 			}
 
 			internal HomeAction Action;
-			internal Vector32 ViaPoint = new Vector32();
-			internal Vector32 EndPoint = new Vector32();
+			internal VectorExpression ViaPoint = new VectorExpression();
+			internal VectorExpression EndPoint = new VectorExpression();
 
 			internal HomeCommand(int line, int block, HomeAction action)
 			{
@@ -3234,8 +3234,8 @@ namespace MeshGeneration
 				Line = line;
 				Block = block;
 				Action = action;
-				ViaPoint = new Vector32();
-				EndPoint = new Vector32();
+				ViaPoint = new VectorExpression();
+				EndPoint = new VectorExpression();
 			}
 		}
 
@@ -3266,40 +3266,40 @@ namespace MeshGeneration
 		internal class TiltCommand : BlockItem
 		{
 			internal bool ClearTilt = false;
-			internal Vector32 TiltVector = new Vector32();
-			internal Vector32 TiltAngles = new Vector32();
+			internal VectorExpression TiltVector = new VectorExpression();
+			internal VectorExpression TiltAngles = new VectorExpression();
 
 			internal TiltCommand(int line, int block, bool clearTilt = false)
 			{
 				Kind = CommandKind.TiltOffset;
 				Line = line;
 				Block = block;
-				TiltVector = new Vector32();
-				TiltAngles = new Vector32();
+				TiltVector = new VectorExpression();
+				TiltAngles = new VectorExpression();
 				ClearTilt = clearTilt;
 			}
 		}
 
 		internal class OffsetSetCommand : BlockItem
 		{
-			internal Vector32 XyzOffset = new Vector32();
-			internal Vector32 AbcOffset = new Vector32();
+			internal VectorExpression XyzOffset = new VectorExpression();
+			internal VectorExpression AbcOffset = new VectorExpression();
 
 			internal OffsetSetCommand(int line, int block)
 			{
 				Kind = CommandKind.OffsetTable;
 				Line = line;
 				Block = block;
-				XyzOffset = new Vector32();
-				AbcOffset = new Vector32();
+				XyzOffset = new VectorExpression();
+				AbcOffset = new VectorExpression();
 			}
 		}
 
 		internal class OffsetIndexCommand : BlockItem
 		{
 			internal int Index;
-			internal Vector32 Position;
-			internal Vector32 Angles;
+			internal VectorExpression Position;
+			internal VectorExpression Angles;
 
 			internal OffsetIndexCommand(int line, int block)
 			{
@@ -3307,8 +3307,8 @@ namespace MeshGeneration
 				Line = line;
 				Block = block;
 				Index = -1;
-				Position = new Vector32();
-				Angles = new Vector32();
+				Position = new VectorExpression();
+				Angles = new VectorExpression();
 			}
 		}
 
@@ -3327,23 +3327,23 @@ namespace MeshGeneration
 
 		internal class ScaleCommand : BlockItem
 		{
-			internal Vector32 Scale;
-			internal Vector32 Origin;
+			internal VectorExpression Scale;
+			internal VectorExpression Origin;
 
 			internal ScaleCommand(int line, int block)
 			{
 				Kind = CommandKind.Scale;
 				Line = line;
 				Block = block;
-				Scale = new Vector32(1.0, 1.0, 1.0);
-				Origin = new Vector32(0.0, 0.0, 0.0);
+				Scale = new VectorExpression(1.0, 1.0, 1.0);
+				Origin = new VectorExpression(0.0, 0.0, 0.0);
 			}
 		}
 
 		internal class RotationCommand : BlockItem
 		{
 			internal ValueExpression Angle;
-			internal Vector32 Center;
+			internal VectorExpression Center;
 
 			internal RotationCommand(int line, int block)
 			{
@@ -3351,7 +3351,7 @@ namespace MeshGeneration
 				Line = line;
 				Block = block;
 				Angle = new ValueExpression(0.0);
-				Center = new Vector32(0.0, 0.0, 0.0);
+				Center = new VectorExpression(0.0, 0.0, 0.0);
 			}
 		}
 
@@ -3398,16 +3398,16 @@ namespace MeshGeneration
 
 		internal class ReferenceAreaCommand : BlockItem
 		{
-			internal Vector32 Min;
-			internal Vector32 Max;
+			internal VectorExpression Min;
+			internal VectorExpression Max;
 
 			internal ReferenceAreaCommand(int line, int block)
 			{
 				Kind = CommandKind.WorkArea;
 				Line = line;
 				Block = block;
-				Min = new Vector32();
-				Max = new Vector32();
+				Min = new VectorExpression();
+				Max = new VectorExpression();
 			}
 		}
 
@@ -3471,8 +3471,8 @@ namespace MeshGeneration
 				Kind = CommandKind.BevelAngle;
 				Line = line;
 				Block = block;
-				AngleA = Math.Sqrt(-1.0);
-				AngleB = Math.Sqrt(-1.0);
+				AngleA = double.NaN;
+				AngleB = double.NaN;
 				Mode = BevelState.BevelMode.Default;
 				Persistent = false;
 			}
@@ -3492,7 +3492,7 @@ namespace MeshGeneration
 				Line = line;
 				Block = block;
 				Name = name;
-				Angle = Math.Sqrt(-1.0);
+				Angle = double.NaN;
 			}
 		}
 
@@ -3555,7 +3555,7 @@ namespace MeshGeneration
 				WhileFalse
 			}
 
-			internal ConditionKind Kind2;
+			internal ConditionKind ConditionType;
 			internal List<string> Expressions;
 			internal List<string> Labels;
 
@@ -3564,7 +3564,7 @@ namespace MeshGeneration
 				Kind = CommandKind.ConditionalJump;
 				Line = line;
 				Block = block;
-				Kind2 = kind;
+				ConditionType = kind;
 				Expressions = new List<string>();
 				Labels = new List<string>();
 			}
@@ -3604,7 +3604,7 @@ namespace MeshGeneration
 			/// </summary>
 			internal ValueExpression()
 			{
-				Value = Math.Sqrt(-1.0);
+				Value = double.NaN;
 				Source = string.Empty;
 			}
 
@@ -3616,7 +3616,7 @@ namespace MeshGeneration
 
 			internal ValueExpression(string source)
 			{
-				Value = Math.Sqrt(-1.0);
+				Value = double.NaN;
 				Source = source;
 			}
 
@@ -3644,7 +3644,7 @@ namespace MeshGeneration
 			}
 		}
 
-		internal class Vector32
+		internal class VectorExpression
 		{
 			internal double X;
 			internal double Y;
@@ -3659,11 +3659,11 @@ namespace MeshGeneration
 			/// <summary>
 			/// NaN coordinates mean the axis was not given in the block.
 			/// </summary>
-			internal Vector32()
+			internal VectorExpression()
 			{
-				X = Math.Sqrt(-1.0);
-				Y = Math.Sqrt(-1.0);
-				Z = Math.Sqrt(-1.0);
+				X = double.NaN;
+				Y = double.NaN;
+				Z = double.NaN;
 				XExpression = string.Empty;
 				YExpression = string.Empty;
 				ZExpression = string.Empty;
@@ -3672,7 +3672,7 @@ namespace MeshGeneration
 				ZRelative = false;
 			}
 
-			internal Vector32(double x, double y, double z)
+			internal VectorExpression(double x, double y, double z)
 			{
 				X = x;
 				Y = y;
@@ -3685,9 +3685,9 @@ namespace MeshGeneration
 				ZRelative = false;
 			}
 
-			internal Vector32 Clone4()
+			internal VectorExpression Clone()
 			{
-				return (Vector32)MemberwiseClone();
+				return (VectorExpression)MemberwiseClone();
 			}
 
 			/// <summary>
@@ -3777,14 +3777,14 @@ namespace MeshGeneration
 				Z = to.Z - from.Z;
 			}
 
-			internal Vector(Vector32 point)
+			internal Vector(VectorExpression point)
 			{
 				X = point.X;
 				Y = point.Y;
 				Z = point.Z;
 			}
 
-			internal Vector(Vector32 from, Vector32 to)
+			internal Vector(VectorExpression from, VectorExpression to)
 			{
 				X = to.X - from.X;
 				Y = to.Y - from.Y;
@@ -3801,7 +3801,7 @@ namespace MeshGeneration
 				result.X = vector.X / length;
 				result.Y = vector.Y / length;
 				result.Z = vector.Z / length;
-				return result.Clone5();
+				return result.Clone();
 			}
 
 			internal static Vector Scale(Vector vector, double factor)
@@ -3810,7 +3810,7 @@ namespace MeshGeneration
 				result.X = vector.X * factor;
 				result.Y = vector.Y * factor;
 				result.Z = vector.Z * factor;
-				return result.Clone5();
+				return result.Clone();
 			}
 
 			internal static Vector Add(Vector first, Vector second)
@@ -3819,7 +3819,7 @@ namespace MeshGeneration
 				result.X = first.X + second.X;
 				result.Y = first.Y + second.Y;
 				result.Z = first.Z + second.Z;
-				return result.Clone5();
+				return result.Clone();
 			}
 
 			internal static double Magnitude(Vector vector)
@@ -3841,7 +3841,7 @@ namespace MeshGeneration
 				result.X = first.Y * second.Z - first.Z * second.Y;
 				result.Y = (0.0 - first.X) * second.Z + first.Z * second.X;
 				result.Z = first.X * second.Y - first.Y * second.X;
-				return result.Clone5();
+				return result.Clone();
 			}
 
 			internal static Vector Transform(double[,] matrix, Vector vector)
@@ -3850,10 +3850,10 @@ namespace MeshGeneration
 				result.X = matrix[0, 0] * vector.X + matrix[0, 1] * vector.Y + matrix[0, 2] * vector.Z;
 				result.Y = matrix[1, 0] * vector.X + matrix[1, 1] * vector.Y + matrix[1, 2] * vector.Z;
 				result.Z = matrix[2, 0] * vector.X + matrix[2, 1] * vector.Y + matrix[2, 2] * vector.Z;
-				return result.Clone5();
+				return result.Clone();
 			}
 
-			internal Vector Clone5()
+			internal Vector Clone()
 			{
 				Vector clone = (Vector)MemberwiseClone();
 				return clone;
@@ -4044,17 +4044,17 @@ namespace MeshGeneration
 				// one. With no side set, the previous offset value is kept.
 				if (moves[index].MatSide == ncMove.MaterialSide.Left)
 				{
-					moves[index].ie = 0.0 - radius;
+					moves[index].RadiusOffset = 0.0 - radius;
 				}
 				else if (moves[index].MatSide == ncMove.MaterialSide.Right)
 				{
-					moves[index].ie = radius;
+					moves[index].RadiusOffset = radius;
 				}
 				if (index > 0)
 				{
 					// Each move's start offset equals the previous move's end offset, so
 					// consecutive moves meet.
-					moves[index].ic = moves[index - 1].ie;
+					moves[index].RadiusOffset0 = moves[index - 1].RadiusOffset;
 				}
 			}
 			for (int i = 0; i < moves.Count; i++)
@@ -4063,23 +4063,23 @@ namespace MeshGeneration
 				// offset.
 				if (moves[i].Type == ncMove.MoveType.Rapid)
 				{
-					moves[i].B = 0.0;
-					moves[i].b = 1.0;
-					moves[i].ic = 0.0;
-					moves[i].ie = 0.0;
+					moves[i].StartParameter = 0.0;
+					moves[i].EndParameter = 1.0;
+					moves[i].RadiusOffset0 = 0.0;
+					moves[i].RadiusOffset = 0.0;
 					if (i + 1 < moves.Count)
 					{
-						moves[i + 1].B = 0.0;
-						moves[i + 1].ic = 0.0;
+						moves[i + 1].StartParameter = 0.0;
+						moves[i + 1].RadiusOffset0 = 0.0;
 					}
 				}
 				else if (i + 1 < moves.Count)
 				{
 					// Corner solving is skipped across rapids, plane changes, uncompensated moves
 					// or a zero offset. The parameter is left at 1.
-					if (moves[i + 1].Type == ncMove.MoveType.Rapid || moves[i + 1].WorkPlane != moves[i].WorkPlane || moves[i].MatSide == ncMove.MaterialSide.None || Math.Abs(moves[i].ie) < 1E-09)
+					if (moves[i + 1].Type == ncMove.MoveType.Rapid || moves[i + 1].WorkPlane != moves[i].WorkPlane || moves[i].MatSide == ncMove.MaterialSide.None || Math.Abs(moves[i].RadiusOffset) < 1E-09)
 					{
-						moves[i].b = 1.0;
+						moves[i].EndParameter = 1.0;
 						continue;
 					}
 					if (moves[i].WorkPlane == ncMove.WorkingPlane.XY)
@@ -4127,19 +4127,19 @@ namespace MeshGeneration
 						// The offset point is the end shifted sideways by the signed radius along
 						// the direction rotated −90°. Example: heading +X with a radius of 2 moves
 						// the end by (0, −2).
-						endPoint.X += Vector.Normalize(direction).Y * moves[i].ie;
-						endPoint.Y += -Vector.Normalize(direction).X * moves[i].ie;
+						endPoint.X += Vector.Normalize(direction).Y * moves[i].RadiusOffset;
+						endPoint.Y += -Vector.Normalize(direction).X * moves[i].RadiusOffset;
 						endPoint.Z = 0.0;
 						Vector nextStart = new Vector(moves[i + 1].P0);
-						nextStart.X += Vector.Normalize(nextDirection).Y * moves[i + 1].ic;
-						nextStart.Y += -Vector.Normalize(nextDirection).X * moves[i + 1].ic;
+						nextStart.X += Vector.Normalize(nextDirection).Y * moves[i + 1].RadiusOffset0;
+						nextStart.Y += -Vector.Normalize(nextDirection).X * moves[i + 1].RadiusOffset0;
 						nextStart.Z = 0.0;
-						SolveArcParameters(direction, endPoint, nextDirection, nextStart, new Vector(endPoint.X - nextStart.X, endPoint.Y - nextStart.Y, 0.0), ref moves[i + 1].B, ref moves[i].b, moves[i].Length);
+						SolveArcParameters(direction, endPoint, nextDirection, nextStart, new Vector(endPoint.X - nextStart.X, endPoint.Y - nextStart.Y, 0.0), ref moves[i + 1].StartParameter, ref moves[i].EndParameter, moves[i].Length);
 					}
 				}
 				else
 				{
-					moves[i].b = 1.0;
+					moves[i].EndParameter = 1.0;
 				}
 			}
 		}

@@ -410,7 +410,7 @@ namespace MeshGeneration
                 move.ReturnToHome = commands.Any(t => t.Cmd == Cmd.ReturnToHome);
                 if (new[] { Cmd.CustomPlaneX, Cmd.CustomPlaneY, Cmd.CustomPlaneZ }.Any(words.ContainsKey))
                 {
-                    move.CustomPlane = new PathProcessor.Vector32(0, 0, 0);
+                    move.CustomPlane = new PathProcessor.VectorExpression(0, 0, 0);
                     Fill(move.CustomPlane, words, Cmd.CustomPlaneX, Cmd.CustomPlaneY, Cmd.CustomPlaneZ);
                 }
                 if (cycle && type == null)
@@ -442,7 +442,7 @@ namespace MeshGeneration
 
         private static double Number(string text)
         {
-            return IsNumber(text) ? double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture) : Math.Sqrt(-1.0);
+            return IsNumber(text) ? double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture) : double.NaN;
         }
 
         // An invariant number becomes the value; any other text the expression evaluated when the
@@ -452,7 +452,7 @@ namespace MeshGeneration
             return IsNumber(text) ? new PathProcessor.ValueExpression(Number(text)) : new PathProcessor.ValueExpression(text);
         }
 
-        private static void Fill(PathProcessor.Vector32 vector, Dictionary<Cmd, string> words, Cmd x, Cmd y, Cmd z)
+        private static void Fill(PathProcessor.VectorExpression vector, Dictionary<Cmd, string> words, Cmd x, Cmd y, Cmd z)
         {
             if (words.TryGetValue(x, out string text)) { vector.X = Number(text); vector.XExpression = IsNumber(text) ? string.Empty : text; }
             if (words.TryGetValue(y, out text)) { vector.Y = Number(text); vector.YExpression = IsNumber(text) ? string.Empty : text; }

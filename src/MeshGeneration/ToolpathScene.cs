@@ -14,7 +14,7 @@ namespace MeshGeneration{
 		/// </summary>
 		internal abstract class SceneObject
 		{
-			internal enum RenderStyle2
+			internal enum RenderStyle
 			{
 				Default,
 				Outline,
@@ -22,7 +22,7 @@ namespace MeshGeneration{
 				Transparent
 			}
 			internal bool IsVisible = false;
-			internal ToolpathScene.SceneObject.RenderStyle2 Style = ToolpathScene.SceneObject.RenderStyle2.Default;
+			internal ToolpathScene.SceneObject.RenderStyle Style = ToolpathScene.SceneObject.RenderStyle.Default;
 			internal int FaceIndexCount = 0;
 			internal int FaceVertexCount = 0;
 			internal int EdgeIndexCount = 0;
@@ -189,7 +189,7 @@ namespace MeshGeneration{
 			internal MeshObject(BeldeNia.ncMesh source)
 			{
 				this.MeshKey = System.Guid.NewGuid().ToString();
-				this.Style = ToolpathScene.SceneObject.RenderStyle2.Default;
+				this.Style = ToolpathScene.SceneObject.RenderStyle.Default;
 				this.FillColor = new OpenTK.Vector3((float)source.Color.R / 255f, (float)source.Color.G / 255f, (float)source.Color.B / 255f);
 				this.EdgeColor = default(OpenTK.Vector3);
 				MeshTools.Mesh mesh = new MeshTools.Mesh();
@@ -238,17 +238,17 @@ namespace MeshGeneration{
 			/// <summary>
 			/// Loads the mesh from key at a copy of the part position, so the part's own position
 			/// object is not passed on. The part's Style value is cast directly, so its numbering
-			/// must match RenderStyle2.
+			/// must match RenderStyle.
 			/// </summary>
 			internal MeshObject(string key, OpenTK.Vector3 color, BeldeNia.ncPart part)
 			{
 				this.MeshKey = key;
-				this.Style = (ToolpathScene.SceneObject.RenderStyle2)part.Style;
+				this.Style = (ToolpathScene.SceneObject.RenderStyle)part.Style;
 				MeshTools.Mesh mesh = MeshTools.LoadMesh(key, part.Position.Clone());
 				this.FillColor = new OpenTK.Vector3(color.X, color.Y, color.Z);
 				// Only the Filled style draws edges in the fill color. Other styles get a zero
 				// edge color.
-				bool flag = this.Style == ToolpathScene.SceneObject.RenderStyle2.Filled;
+				bool flag = this.Style == ToolpathScene.SceneObject.RenderStyle.Filled;
 				if (flag)
 				{
 					this.EdgeColor = new OpenTK.Vector3(color.X, color.Y, color.Z);
@@ -1671,7 +1671,7 @@ namespace MeshGeneration{
 			{
 				ToolpathScene.ToolBody cone = new ToolpathScene.ToolBody();
 				cone.IsVisible = true;
-				cone.Style = ToolpathScene.SceneObject.RenderStyle2.Default;
+				cone.Style = ToolpathScene.SceneObject.RenderStyle.Default;
 				cone.ToolNumber = tool.Nb;
 				cone.EdgeColor = new OpenTK.Vector3((float)color.R / 255f, (float)color.G / 255f, (float)color.B / 255f);
 				cone.FillColor = new OpenTK.Vector3((float)color.R / 255f, (float)color.G / 255f, (float)color.B / 255f);
@@ -1682,7 +1682,7 @@ namespace MeshGeneration{
 			{
 				ToolpathScene.ToolBody cutter = new ToolpathScene.ToolBody();
 				cutter.IsVisible = true;
-				cutter.Style = ToolpathScene.SceneObject.RenderStyle2.Default;
+				cutter.Style = ToolpathScene.SceneObject.RenderStyle.Default;
 				cutter.ToolNumber = tool.Nb;
 				MeshTools.Mesh mesh = new MeshTools.Mesh();
 				bool flag2 = tool.Type == ncTool.ToolType.STL;
@@ -1739,7 +1739,7 @@ namespace MeshGeneration{
 				{
 					ToolpathScene.ToolBody shaft = new ToolpathScene.ToolBody();
 					shaft.IsVisible = true;
-					shaft.Style = ToolpathScene.SceneObject.RenderStyle2.Default;
+					shaft.Style = ToolpathScene.SceneObject.RenderStyle.Default;
 					shaft.ToolNumber = tool.Nb;
 					mesh = new MeshTools.Mesh();
 					MeshTools.RevolveProfileWithArcs(tool.GetShaftGeo(), ref mesh, 2, step, step);
@@ -1783,7 +1783,7 @@ namespace MeshGeneration{
 			{
 				ToolpathScene.ToolBody holderBody = new ToolpathScene.ToolBody();
 				holderBody.IsVisible = true;
-				holderBody.Style = ToolpathScene.SceneObject.RenderStyle2.Default;
+				holderBody.Style = ToolpathScene.SceneObject.RenderStyle.Default;
 				holderBody.ToolNumber = tool.Nb;
 				MeshTools.Mesh mesh = new MeshTools.Mesh();
 				// Only a non-empty file name selects the STL holder. Otherwise the holder is

@@ -62,7 +62,7 @@ namespace RallanexAddon.Tests
                 Edit(form, "ENTRY " + feed + " Feed", "LinkNb", 1);
 
                 Edit(form, "TOOL 1", "RadiusCompensation", 4.0);
-                Assert.Equal(new[] { 0.0, 4, 4, 0 }, form.Moves.Select(m => m.ie));
+                Assert.Equal(new[] { 0.0, 4, 4, 0 }, form.Moves.Select(m => m.RadiusOffset));
 
                 Edit(form, "STOCK", "Type", ncStock.StockType.None);
                 Assert.Equal(0, form.Scene.Objects.OfType<ToolpathScene.StockObject>().Single().EdgeIndexCount);
