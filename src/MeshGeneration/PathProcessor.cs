@@ -872,7 +872,7 @@ namespace MeshGeneration
 											// The repeat count is compared as a double, so a count
 											// of 2.5 runs three times and a count of 0 or NaN runs
 											// none.
-											for (int repeat = 0; (double)repeat < subCall.RepeatCount.Value; repeat++)
+											for (int repeat = 0; repeat < subCall.RepeatCount.Value; repeat++)
 											{
 												MoveBuilder subBuilder = new MoveBuilder();
 												subBuilder.Stock = Stock;
@@ -1049,8 +1049,7 @@ namespace MeshGeneration
 
 			internal BevelState Clone()
 			{
-				BevelState clone = (BevelState)MemberwiseClone();
-				return clone;
+				return (BevelState)MemberwiseClone();
 			}
 		}
 
@@ -1943,7 +1942,7 @@ namespace MeshGeneration
 				Cycle.Increment.Resolve(state.Variables);
 				// `Increment` is the repetition count. A count of 1 gives one pass, and 0 or NaN
 				// gives no moves.
-				for (int i = 0; (double)i < Cycle.Increment.Value; i++)
+				for (int i = 0; i < Cycle.Increment.Value; i++)
 				{
 					StartState stepState = state.Clone();
 					MoveCommand step = new MoveCommand(Line, Block, ncMove.MoveType.Rapid);
@@ -2899,17 +2898,17 @@ namespace MeshGeneration
 			/// </summary>
 			private void ArcFromThreePoints(StartState state, ncMachineDef def)
 			{
-				double[,] array = new double[3, 3];
-				array[0, 0] = state.End.X;
-				array[0, 1] = state.End.Y;
-				array[0, 2] = 1.0;
-				array[1, 0] = ArcCenter.X;
-				array[1, 1] = ArcCenter.Y;
-				array[1, 2] = 1.0;
-				array[2, 0] = End.X;
-				array[2, 1] = End.Y;
-				array[2, 2] = 1.0;
-				if (Matrix3.Determinant(array) > 0.0)
+				double[,] points = new double[3, 3];
+				points[0, 0] = state.End.X;
+				points[0, 1] = state.End.Y;
+				points[0, 2] = 1.0;
+				points[1, 0] = ArcCenter.X;
+				points[1, 1] = ArcCenter.Y;
+				points[1, 2] = 1.0;
+				points[2, 0] = End.X;
+				points[2, 1] = End.Y;
+				points[2, 2] = 1.0;
+				if (Matrix3.Determinant(points) > 0.0)
 				{
 					MoveType = ncMove.MoveType.CircularCCW;
 				}
@@ -2917,42 +2916,42 @@ namespace MeshGeneration
 				{
 					MoveType = ncMove.MoveType.CircularCW;
 				}
-				double[,] array2 = new double[3, 3];
-				array2[0, 0] = Math.Pow(state.End.X, 2.0) + Math.Pow(state.End.Y, 2.0);
-				array2[0, 1] = state.End.Y;
-				array2[0, 2] = 1.0;
-				array2[1, 0] = Math.Pow(ArcCenter.X, 2.0) + Math.Pow(ArcCenter.Y, 2.0);
-				array2[1, 1] = ArcCenter.Y;
-				array2[1, 2] = 1.0;
-				array2[2, 0] = Math.Pow(End.X, 2.0) + Math.Pow(End.Y, 2.0);
-				array2[2, 1] = End.Y;
-				array2[2, 2] = 1.0;
-				double[,] array3 = new double[3, 3];
-				array3[0, 0] = Math.Pow(state.End.X, 2.0) + Math.Pow(state.End.Y, 2.0);
-				array3[0, 1] = state.End.X;
-				array3[0, 2] = 1.0;
-				array3[1, 0] = Math.Pow(ArcCenter.X, 2.0) + Math.Pow(ArcCenter.Y, 2.0);
-				array3[1, 1] = ArcCenter.X;
-				array3[1, 2] = 1.0;
-				array3[2, 0] = Math.Pow(End.X, 2.0) + Math.Pow(End.Y, 2.0);
-				array3[2, 1] = End.X;
-				array3[2, 2] = 1.0;
-				double[,] array4 = new double[3, 3];
-				array4[0, 0] = Math.Pow(state.End.X, 2.0) + Math.Pow(state.End.Y, 2.0);
-				array4[0, 1] = state.End.X;
-				array4[0, 2] = state.End.Y;
-				array4[1, 0] = Math.Pow(ArcCenter.X, 2.0) + Math.Pow(ArcCenter.Y, 2.0);
-				array4[1, 1] = ArcCenter.X;
-				array4[1, 2] = ArcCenter.Y;
-				array4[2, 0] = Math.Pow(End.X, 2.0) + Math.Pow(End.Y, 2.0);
-				array4[2, 1] = End.X;
-				array4[2, 2] = End.Y;
+				double[,] centerXMatrix = new double[3, 3];
+				centerXMatrix[0, 0] = Math.Pow(state.End.X, 2.0) + Math.Pow(state.End.Y, 2.0);
+				centerXMatrix[0, 1] = state.End.Y;
+				centerXMatrix[0, 2] = 1.0;
+				centerXMatrix[1, 0] = Math.Pow(ArcCenter.X, 2.0) + Math.Pow(ArcCenter.Y, 2.0);
+				centerXMatrix[1, 1] = ArcCenter.Y;
+				centerXMatrix[1, 2] = 1.0;
+				centerXMatrix[2, 0] = Math.Pow(End.X, 2.0) + Math.Pow(End.Y, 2.0);
+				centerXMatrix[2, 1] = End.Y;
+				centerXMatrix[2, 2] = 1.0;
+				double[,] centerYMatrix = new double[3, 3];
+				centerYMatrix[0, 0] = Math.Pow(state.End.X, 2.0) + Math.Pow(state.End.Y, 2.0);
+				centerYMatrix[0, 1] = state.End.X;
+				centerYMatrix[0, 2] = 1.0;
+				centerYMatrix[1, 0] = Math.Pow(ArcCenter.X, 2.0) + Math.Pow(ArcCenter.Y, 2.0);
+				centerYMatrix[1, 1] = ArcCenter.X;
+				centerYMatrix[1, 2] = 1.0;
+				centerYMatrix[2, 0] = Math.Pow(End.X, 2.0) + Math.Pow(End.Y, 2.0);
+				centerYMatrix[2, 1] = End.X;
+				centerYMatrix[2, 2] = 1.0;
+				double[,] radiusMatrix = new double[3, 3];
+				radiusMatrix[0, 0] = Math.Pow(state.End.X, 2.0) + Math.Pow(state.End.Y, 2.0);
+				radiusMatrix[0, 1] = state.End.X;
+				radiusMatrix[0, 2] = state.End.Y;
+				radiusMatrix[1, 0] = Math.Pow(ArcCenter.X, 2.0) + Math.Pow(ArcCenter.Y, 2.0);
+				radiusMatrix[1, 1] = ArcCenter.X;
+				radiusMatrix[1, 2] = ArcCenter.Y;
+				radiusMatrix[2, 0] = Math.Pow(End.X, 2.0) + Math.Pow(End.Y, 2.0);
+				radiusMatrix[2, 1] = End.X;
+				radiusMatrix[2, 2] = End.Y;
 				// These are the circumcircle center and radius from Cramer-style determinants.
 				// Collinear points make the first determinant zero, which yields infinite or NaN
 				// values.
-				double centerX = 0.5 * Matrix3.Determinant(array2) / Matrix3.Determinant(array);
-				double centerY = -0.5 * Matrix3.Determinant(array3) / Matrix3.Determinant(array);
-				Radius.Value = Math.Sqrt(Math.Pow(centerX, 2.0) + Math.Pow(centerY, 2.0) + Matrix3.Determinant(array4) / Matrix3.Determinant(array));
+				double centerX = 0.5 * Matrix3.Determinant(centerXMatrix) / Matrix3.Determinant(points);
+				double centerY = -0.5 * Matrix3.Determinant(centerYMatrix) / Matrix3.Determinant(points);
+				Radius.Value = Math.Sqrt(Math.Pow(centerX, 2.0) + Math.Pow(centerY, 2.0) + Matrix3.Determinant(radiusMatrix) / Matrix3.Determinant(points));
 				// The center is cleared so that `ResolveCenter` falls back to the start point. The
 				// radius found above then drives the later center construction in
 				// `ComputeArcMove`.
@@ -3855,8 +3854,7 @@ namespace MeshGeneration
 
 			internal Vector Clone()
 			{
-				Vector clone = (Vector)MemberwiseClone();
-				return clone;
+				return (Vector)MemberwiseClone();
 			}
 		}
 
@@ -3873,18 +3871,18 @@ namespace MeshGeneration
 			/// </summary>
 			internal static double[,] Inverse(double[,] m)
 			{
-				double[,] array = new double[3, 3];
+				double[,] inverse = new double[3, 3];
 				double determinant = Determinant(m);
-				array[0, 0] = (m[1, 1] * m[2, 2] - m[1, 2] * m[2, 1]) / determinant;
-				array[0, 1] = (0.0 - (m[0, 1] * m[2, 2] - m[0, 2] * m[2, 1])) / determinant;
-				array[0, 2] = (m[0, 1] * m[1, 2] - m[0, 2] * m[1, 1]) / determinant;
-				array[1, 0] = (0.0 - (m[1, 0] * m[2, 2] - m[1, 2] * m[2, 0])) / determinant;
-				array[1, 1] = (m[0, 0] * m[2, 2] - m[0, 2] * m[2, 0]) / determinant;
-				array[1, 2] = (0.0 - (m[0, 0] * m[1, 2] - m[0, 2] * m[1, 0])) / determinant;
-				array[2, 0] = (m[1, 0] * m[2, 1] - m[1, 1] * m[2, 0]) / determinant;
-				array[2, 1] = (0.0 - (m[0, 0] * m[2, 1] - m[0, 1] * m[2, 0])) / determinant;
-				array[2, 2] = (m[0, 0] * m[1, 1] - m[0, 1] * m[1, 0]) / determinant;
-				return array;
+				inverse[0, 0] = (m[1, 1] * m[2, 2] - m[1, 2] * m[2, 1]) / determinant;
+				inverse[0, 1] = (0.0 - (m[0, 1] * m[2, 2] - m[0, 2] * m[2, 1])) / determinant;
+				inverse[0, 2] = (m[0, 1] * m[1, 2] - m[0, 2] * m[1, 1]) / determinant;
+				inverse[1, 0] = (0.0 - (m[1, 0] * m[2, 2] - m[1, 2] * m[2, 0])) / determinant;
+				inverse[1, 1] = (m[0, 0] * m[2, 2] - m[0, 2] * m[2, 0]) / determinant;
+				inverse[1, 2] = (0.0 - (m[0, 0] * m[1, 2] - m[0, 2] * m[1, 0])) / determinant;
+				inverse[2, 0] = (m[1, 0] * m[2, 1] - m[1, 1] * m[2, 0]) / determinant;
+				inverse[2, 1] = (0.0 - (m[0, 0] * m[2, 1] - m[0, 1] * m[2, 0])) / determinant;
+				inverse[2, 2] = (m[0, 0] * m[1, 1] - m[0, 1] * m[1, 0]) / determinant;
+				return inverse;
 			}
 		}
 
@@ -4250,12 +4248,12 @@ namespace MeshGeneration
 			}
 			if (totalTime > 0.0)
 			{
-				foreach (ncMove item2 in moves)
+				foreach (ncMove move in moves)
 				{
-					item2.Progress = item2.ProgressTime / totalTime * 100.0;
-					if (double.IsNaN(item2.Progress))
+					move.Progress = move.ProgressTime / totalTime * 100.0;
+					if (double.IsNaN(move.Progress))
 					{
-						item2.Progress = 0.0;
+						move.Progress = 0.0;
 					}
 				}
 			}
@@ -4335,8 +4333,7 @@ namespace MeshGeneration
 			}
 			// The expression is wrapped before evaluation. The result comes from the evaluator
 			// held in the static machine state, so `Run` must have been called first.
-			double result = machineState.Evaluator.Evaluate(StringTable.Text7() + text + StringTable.Text6());
-			return result;
+			return machineState.Evaluator.Evaluate(StringTable.Text7() + text + StringTable.Text6());
 		}
 
 		/// <summary>

@@ -47,8 +47,7 @@ namespace MeshGeneration{
 			internal OpenTK.Vector3 ComputeMinBounds(bool includeFaces = true, bool includeEdges = true)
 			{
 				OpenTK.Vector3 result = new OpenTK.Vector3(float.MaxValue);
-				bool flag = includeFaces;
-				if (flag)
+				if (includeFaces)
 				{
 					OpenTK.Vector3[] vertices = this.FaceVertices.ToArray<OpenTK.Vector3>();
 					int[] indices = this.GetFaceIndices(0).ToArray<int>();
@@ -63,17 +62,16 @@ namespace MeshGeneration{
 						result.Z = Math.Min(point.Z, result.Z);
 					}
 				}
-				bool flag2 = includeEdges;
-				if (flag2)
+				if (includeEdges)
 				{
 					OpenTK.Vector3[] edgeVertices = this.EdgeVertices.ToArray<OpenTK.Vector3>();
 					int[] edgeIndices = this.GetEdgeIndices(0).ToArray<int>();
 					for (int i = 0; i < this.EdgeIndexCount; i++)
 					{
-						OpenTK.Vector4 point2 =  OpenTK.Vector4.Transform(new OpenTK.Vector4(edgeVertices[edgeIndices[i]], 1f), this.Transform);
-						result.X = Math.Min(point2.X, result.X);
-						result.Y = Math.Min(point2.Y, result.Y);
-						result.Z = Math.Min(point2.Z, result.Z);
+						OpenTK.Vector4 point =  OpenTK.Vector4.Transform(new OpenTK.Vector4(edgeVertices[edgeIndices[i]], 1f), this.Transform);
+						result.X = Math.Min(point.X, result.X);
+						result.Y = Math.Min(point.Y, result.Y);
+						result.Z = Math.Min(point.Z, result.Z);
 					}
 				}
 				return result;
@@ -84,8 +82,7 @@ namespace MeshGeneration{
 			internal OpenTK.Vector3 ComputeMaxBounds(bool includeFaces = true, bool includeEdges = true)
 			{
 				OpenTK.Vector3 result = new OpenTK.Vector3(float.MinValue);
-				bool flag = includeFaces;
-				if (flag)
+				if (includeFaces)
 				{
 					OpenTK.Vector3[] vertices = this.FaceVertices.ToArray<OpenTK.Vector3>();
 					int[] indices = this.GetFaceIndices(0).ToArray<int>();
@@ -97,17 +94,16 @@ namespace MeshGeneration{
 						result.Z = Math.Max(point.Z, result.Z);
 					}
 				}
-				bool flag2 = includeEdges;
-				if (flag2)
+				if (includeEdges)
 				{
 					OpenTK.Vector3[] edgeVertices = this.EdgeVertices.ToArray<OpenTK.Vector3>();
 					int[] edgeIndices = this.GetEdgeIndices(0).ToArray<int>();
 					for (int i = 0; i < this.EdgeIndexCount; i++)
 					{
-						OpenTK.Vector4 point2 =  OpenTK.Vector4.Transform(new OpenTK.Vector4(edgeVertices[edgeIndices[i]], 1f), this.Transform);
-						result.X = Math.Max(point2.X, result.X);
-						result.Y = Math.Max(point2.Y, result.Y);
-						result.Z = Math.Max(point2.Z, result.Z);
+						OpenTK.Vector4 point =  OpenTK.Vector4.Transform(new OpenTK.Vector4(edgeVertices[edgeIndices[i]], 1f), this.Transform);
+						result.X = Math.Max(point.X, result.X);
+						result.Y = Math.Max(point.Y, result.Y);
+						result.Z = Math.Max(point.Z, result.Z);
 					}
 				}
 				return result;
@@ -118,9 +114,8 @@ namespace MeshGeneration{
 			/// </summary>
 			internal int[] GetFaceIndices(int offset = 0)
 			{
-				bool flag = this.FaceIndexCount < 1;
 				int[] result;
-				if (flag)
+				if (this.FaceIndexCount < 1)
 				{
 					result = new int[0];
 				}
@@ -137,9 +132,8 @@ namespace MeshGeneration{
 			}
 			internal int[] GetEdgeIndices(int offset = 0)
 			{
-				bool flag = this.EdgeIndexCount < 1;
 				int[] result;
-				if (flag)
+				if (this.EdgeIndexCount < 1)
 				{
 					result = new int[0];
 				}
@@ -190,32 +184,31 @@ namespace MeshGeneration{
 			{
 				this.MeshKey = System.Guid.NewGuid().ToString();
 				this.Style = ToolpathScene.SceneObject.RenderStyle.Default;
-				this.FillColor = new OpenTK.Vector3((float)source.Color.R / 255f, (float)source.Color.G / 255f, (float)source.Color.B / 255f);
+				this.FillColor = new OpenTK.Vector3(source.Color.R / 255f, source.Color.G / 255f, source.Color.B / 255f);
 				this.EdgeColor = default(OpenTK.Vector3);
 				MeshTools.Mesh mesh = new MeshTools.Mesh();
-				foreach (ncTriangle current in source.Triangles)
+				foreach (ncTriangle sourceTriangle in source.Triangles)
 				{
 					MeshTools.Triangle triangle = new MeshTools.Triangle();
-					triangle.Vertex0 = new OpenTK.Vector3((float)current.V0.X, (float)current.V0.Y, (float)current.V0.Z);
-					triangle.Vertex1 = new OpenTK.Vector3((float)current.V1.X, (float)current.V1.Y, (float)current.V1.Z);
-					triangle.Vertex2 = new OpenTK.Vector3((float)current.V2.X, (float)current.V2.Y, (float)current.V2.Z);
+					triangle.Vertex0 = new OpenTK.Vector3((float)sourceTriangle.V0.X, (float)sourceTriangle.V0.Y, (float)sourceTriangle.V0.Z);
+					triangle.Vertex1 = new OpenTK.Vector3((float)sourceTriangle.V1.X, (float)sourceTriangle.V1.Y, (float)sourceTriangle.V1.Z);
+					triangle.Vertex2 = new OpenTK.Vector3((float)sourceTriangle.V2.X, (float)sourceTriangle.V2.Y, (float)sourceTriangle.V2.Z);
 					// Bounds and the normal are computed per triangle before anything else reads
 					// them.
 					triangle.UpdateBounds();
 					triangle.ComputeNormal();
 					mesh.Triangles.Add(triangle);
 				}
-				bool computeEdges = source.ComputeEdges;
-				if (computeEdges)
+				if (source.ComputeEdges)
 				{
 					mesh.ComputeEdges(0.8f);
 				}
-				foreach (MeshTools.Triangle current2 in mesh.Triangles)
+				foreach (MeshTools.Triangle triangle in mesh.Triangles)
 				{
-					this.FaceNormals.AddRange(Enumerable.Repeat<OpenTK.Vector3>(new OpenTK.Vector3((float)current2.Normal[0], (float)current2.Normal[1], (float)current2.Normal[2]), 3));
-					this.FaceVertices.Add(new OpenTK.Vector3((float)current2.Vertex0[0], (float)current2.Vertex0[1], (float)current2.Vertex0[2]));
-					this.FaceVertices.Add(new OpenTK.Vector3((float)current2.Vertex1[0], (float)current2.Vertex1[1], (float)current2.Vertex1[2]));
-					this.FaceVertices.Add(new OpenTK.Vector3((float)current2.Vertex2[0], (float)current2.Vertex2[1], (float)current2.Vertex2[2]));
+					this.FaceNormals.AddRange(Enumerable.Repeat<OpenTK.Vector3>(new OpenTK.Vector3(triangle.Normal[0], triangle.Normal[1], triangle.Normal[2]), 3));
+					this.FaceVertices.Add(new OpenTK.Vector3(triangle.Vertex0[0], triangle.Vertex0[1], triangle.Vertex0[2]));
+					this.FaceVertices.Add(new OpenTK.Vector3(triangle.Vertex1[0], triangle.Vertex1[1], triangle.Vertex1[2]));
+					this.FaceVertices.Add(new OpenTK.Vector3(triangle.Vertex2[0], triangle.Vertex2[1], triangle.Vertex2[2]));
 					this.FaceVertexCount += 3;
 				}
 				for (int i = 0; i < this.FaceVertexCount; i++)
@@ -223,10 +216,10 @@ namespace MeshGeneration{
 					this.FaceIndices.Add(i);
 					this.FaceIndexCount++;
 				}
-				foreach (MeshTools.Edge current3 in mesh.Edges)
+				foreach (MeshTools.Edge edge in mesh.Edges)
 				{
-					this.EdgeVertices.Add(new OpenTK.Vector3((float)current3.Start[0], (float)current3.Start[1], (float)current3.Start[2]));
-					this.EdgeVertices.Add(new OpenTK.Vector3((float)current3.End[0], (float)current3.End[1], (float)current3.End[2]));
+					this.EdgeVertices.Add(new OpenTK.Vector3(edge.Start[0], edge.Start[1], edge.Start[2]));
+					this.EdgeVertices.Add(new OpenTK.Vector3(edge.End[0], edge.End[1], edge.End[2]));
 					this.EdgeVertexCount += 2;
 				}
 				for (int i = 0; i < this.EdgeVertexCount; i++)
@@ -248,8 +241,7 @@ namespace MeshGeneration{
 				this.FillColor = new OpenTK.Vector3(color.X, color.Y, color.Z);
 				// Only the Filled style draws edges in the fill color. Other styles get a zero
 				// edge color.
-				bool flag = this.Style == ToolpathScene.SceneObject.RenderStyle.Filled;
-				if (flag)
+				if (this.Style == ToolpathScene.SceneObject.RenderStyle.Filled)
 				{
 					this.EdgeColor = new OpenTK.Vector3(color.X, color.Y, color.Z);
 				}
@@ -257,12 +249,12 @@ namespace MeshGeneration{
 				{
 					this.EdgeColor = default(OpenTK.Vector3);
 				}
-				foreach (MeshTools.Triangle current in mesh.Triangles)
+				foreach (MeshTools.Triangle triangle in mesh.Triangles)
 				{
-					this.FaceNormals.AddRange(Enumerable.Repeat<OpenTK.Vector3>(new OpenTK.Vector3((float)current.Normal[0], (float)current.Normal[1], (float)current.Normal[2]), 3));
-					this.FaceVertices.Add(new OpenTK.Vector3((float)current.Vertex0[0], (float)current.Vertex0[1], (float)current.Vertex0[2]));
-					this.FaceVertices.Add(new OpenTK.Vector3((float)current.Vertex1[0], (float)current.Vertex1[1], (float)current.Vertex1[2]));
-					this.FaceVertices.Add(new OpenTK.Vector3((float)current.Vertex2[0], (float)current.Vertex2[1], (float)current.Vertex2[2]));
+					this.FaceNormals.AddRange(Enumerable.Repeat<OpenTK.Vector3>(new OpenTK.Vector3(triangle.Normal[0], triangle.Normal[1], triangle.Normal[2]), 3));
+					this.FaceVertices.Add(new OpenTK.Vector3(triangle.Vertex0[0], triangle.Vertex0[1], triangle.Vertex0[2]));
+					this.FaceVertices.Add(new OpenTK.Vector3(triangle.Vertex1[0], triangle.Vertex1[1], triangle.Vertex1[2]));
+					this.FaceVertices.Add(new OpenTK.Vector3(triangle.Vertex2[0], triangle.Vertex2[1], triangle.Vertex2[2]));
 					this.FaceVertexCount += 3;
 				}
 				for (int i = 0; i < this.FaceVertexCount; i++)
@@ -270,10 +262,10 @@ namespace MeshGeneration{
 					this.FaceIndices.Add(i);
 					this.FaceIndexCount++;
 				}
-				foreach (MeshTools.Edge current2 in mesh.Edges)
+				foreach (MeshTools.Edge edge in mesh.Edges)
 				{
-					this.EdgeVertices.Add(new OpenTK.Vector3((float)current2.Start[0], (float)current2.Start[1], (float)current2.Start[2]));
-					this.EdgeVertices.Add(new OpenTK.Vector3((float)current2.End[0], (float)current2.End[1], (float)current2.End[2]));
+					this.EdgeVertices.Add(new OpenTK.Vector3(edge.Start[0], edge.Start[1], edge.Start[2]));
+					this.EdgeVertices.Add(new OpenTK.Vector3(edge.End[0], edge.End[1], edge.End[2]));
 					this.EdgeVertexCount += 2;
 				}
 				for (int i = 0; i < this.EdgeVertexCount; i++)
@@ -301,16 +293,16 @@ namespace MeshGeneration{
 				List<ncProfile> profile = new List<ncProfile>();
 				{
 					profile.Add(new ncProfile(BeldeNia.ncProfile.ProfileType.MoveTo, new ncCoord2d(0.0, 0.0), new ncCoord2d(0.0, 0.0)));
-					profile.Add(new ncProfile(BeldeNia.ncProfile.ProfileType.LineTo, new ncCoord2d((double)size, (double)(3f * size)), new ncCoord2d(0.0, 0.0)));
-					profile.Add(new ncProfile(BeldeNia.ncProfile.ProfileType.LineTo, new ncCoord2d(0.0, (double)(3f * size)), new ncCoord2d(0.0, 0.0)));
+					profile.Add(new ncProfile(BeldeNia.ncProfile.ProfileType.LineTo, new ncCoord2d(size, (3f * size)), new ncCoord2d(0.0, 0.0)));
+					profile.Add(new ncProfile(BeldeNia.ncProfile.ProfileType.LineTo, new ncCoord2d(0.0, (3f * size)), new ncCoord2d(0.0, 0.0)));
 				}
 				MeshTools.RevolveProfileWithArcs(profile, ref mesh, 2, step, step);
-				foreach (MeshTools.Triangle current in mesh.Triangles)
+				foreach (MeshTools.Triangle triangle in mesh.Triangles)
 				{
-					this.FaceNormals.AddRange(Enumerable.Repeat<OpenTK.Vector3>(new OpenTK.Vector3((float)current.Normal[0], (float)current.Normal[1], (float)current.Normal[2]), 3));
-					this.FaceVertices.Add(new OpenTK.Vector3((float)current.Vertex0[0], (float)current.Vertex0[1], (float)current.Vertex0[2]));
-					this.FaceVertices.Add(new OpenTK.Vector3((float)current.Vertex1[0], (float)current.Vertex1[1], (float)current.Vertex1[2]));
-					this.FaceVertices.Add(new OpenTK.Vector3((float)current.Vertex2[0], (float)current.Vertex2[1], (float)current.Vertex2[2]));
+					this.FaceNormals.AddRange(Enumerable.Repeat<OpenTK.Vector3>(new OpenTK.Vector3(triangle.Normal[0], triangle.Normal[1], triangle.Normal[2]), 3));
+					this.FaceVertices.Add(new OpenTK.Vector3(triangle.Vertex0[0], triangle.Vertex0[1], triangle.Vertex0[2]));
+					this.FaceVertices.Add(new OpenTK.Vector3(triangle.Vertex1[0], triangle.Vertex1[1], triangle.Vertex1[2]));
+					this.FaceVertices.Add(new OpenTK.Vector3(triangle.Vertex2[0], triangle.Vertex2[1], triangle.Vertex2[2]));
 					this.FaceVertexCount += 3;
 				}
 				for (int i = 0; i < this.FaceVertexCount; i++)
@@ -326,12 +318,12 @@ namespace MeshGeneration{
 			/// </summary>
 			internal void AddMesh(MeshTools.Mesh mesh)
 			{
-				foreach (MeshTools.Triangle current in mesh.Triangles)
+				foreach (MeshTools.Triangle triangle in mesh.Triangles)
 				{
-					this.FaceNormals.AddRange(Enumerable.Repeat<OpenTK.Vector3>(new OpenTK.Vector3((float)current.Normal[0], (float)current.Normal[1], (float)current.Normal[2]), 3));
-					this.FaceVertices.Add(new OpenTK.Vector3((float)current.Vertex0[0], (float)current.Vertex0[1], (float)current.Vertex0[2]));
-					this.FaceVertices.Add(new OpenTK.Vector3((float)current.Vertex1[0], (float)current.Vertex1[1], (float)current.Vertex1[2]));
-					this.FaceVertices.Add(new OpenTK.Vector3((float)current.Vertex2[0], (float)current.Vertex2[1], (float)current.Vertex2[2]));
+					this.FaceNormals.AddRange(Enumerable.Repeat<OpenTK.Vector3>(new OpenTK.Vector3(triangle.Normal[0], triangle.Normal[1], triangle.Normal[2]), 3));
+					this.FaceVertices.Add(new OpenTK.Vector3(triangle.Vertex0[0], triangle.Vertex0[1], triangle.Vertex0[2]));
+					this.FaceVertices.Add(new OpenTK.Vector3(triangle.Vertex1[0], triangle.Vertex1[1], triangle.Vertex1[2]));
+					this.FaceVertices.Add(new OpenTK.Vector3(triangle.Vertex2[0], triangle.Vertex2[1], triangle.Vertex2[2]));
 					this.FaceVertexCount += 3;
 				}
 				for (int i = 0; i < this.FaceVertexCount; i++)
@@ -339,10 +331,10 @@ namespace MeshGeneration{
 					this.FaceIndices.Add(i);
 					this.FaceIndexCount++;
 				}
-				foreach (MeshTools.Edge current2 in mesh.Edges)
+				foreach (MeshTools.Edge edge in mesh.Edges)
 				{
-					this.EdgeVertices.Add(new OpenTK.Vector3((float)current2.Start[0], (float)current2.Start[1], (float)current2.Start[2]));
-					this.EdgeVertices.Add(new OpenTK.Vector3((float)current2.End[0], (float)current2.End[1], (float)current2.End[2]));
+					this.EdgeVertices.Add(new OpenTK.Vector3(edge.Start[0], edge.Start[1], edge.Start[2]));
+					this.EdgeVertices.Add(new OpenTK.Vector3(edge.End[0], edge.End[1], edge.End[2]));
 					this.EdgeVertexCount += 2;
 				}
 				for (int i = 0; i < this.EdgeVertexCount; i++)
@@ -361,8 +353,7 @@ namespace MeshGeneration{
 			/// </summary>
 			internal override void UpdateScale(OpenTK.Matrix4 matrix, float scale = 0f, float width = 0f, float height = 0f)
 			{
-				bool flag = this.IsBuilt;
-				if (flag)
+				if (this.IsBuilt)
 				{
 					this.Transform[3, 3] = 30f / scale;
 					this.Transform[3, 0] = this.TipOffset.X * this.Transform[3, 3];
@@ -383,9 +374,8 @@ namespace MeshGeneration{
 			/// </summary>
 			internal int[] GetIndices(int offset = 0)
 			{
-				bool flag = this.IndexCount < 1;
 				int[] result;
-				if (flag)
+				if (this.IndexCount < 1)
 				{
 					result = new int[0];
 				}
@@ -417,13 +407,11 @@ namespace MeshGeneration{
 				// A negative depth is divided by the Z part of the start tool direction, so it is
 				// measured along Z rather than along the tool. This requires toolN[2] to be
 				// non-zero.
-				bool flag = dcut2 < 0.0;
-				if (flag)
+				if (dcut2 < 0.0)
 				{
 					dcut2 /= toolN[2];
 				}
-				bool flag2 = dcut < 0.0;
-				if (flag2)
+				if (dcut < 0.0)
 				{
 					dcut /= toolN[2];
 				}
@@ -434,12 +422,12 @@ namespace MeshGeneration{
 				for (int i = 0; i < moves.Count; i++)
 				{
 					// Each move uses its own tool direction, so the strip follows tilting axes.
-					double[] toolN2 = kinematics.GetToolN(moves[i].Mode, moves[i].P, moves[i].A, kinematics.Rot, kinematics.Ori);
+					double[] moveToolN = kinematics.GetToolN(moves[i].Mode, moves[i].P, moves[i].A, kinematics.Rot, kinematics.Ori);
 					this.Vertices.Add(new OpenTK.Vector3((float)(moves[i].P.X + 0.0), (float)(moves[i].P.Y + 0.0), (float)(moves[i].P.Z + 0.0))); this.VertexCount++;
 					// The depth is interpolated linearly from dcut at the start to dcut2 at the
 					// last move, using the fraction (i+1)/Count. For example, with 4 moves, dcut 2
 					// and dcut2 6, moves 0 to 3 get depths 3, 4, 5 and 6.
-					this.Vertices.Add(new OpenTK.Vector3((float)((double)moves[i].P.X + toolN2[0] * (dcut + (double)(i + 1) / (double)moves.Count * (dcut2 - dcut))), (float)((double)moves[i].P.Y + toolN2[1] * (dcut + (double)(i + 1) / (double)moves.Count * (dcut2 - dcut))), (float)((double)moves[i].P.Z + toolN2[2] * (dcut + (double)(i + 1) / (double)moves.Count * (dcut2 - dcut))))); this.VertexCount++;
+					this.Vertices.Add(new OpenTK.Vector3((float)(moves[i].P.X + moveToolN[0] * (dcut + (double)(i + 1) / moves.Count * (dcut2 - dcut))), (float)(moves[i].P.Y + moveToolN[1] * (dcut + (double)(i + 1) / moves.Count * (dcut2 - dcut))), (float)(moves[i].P.Z + moveToolN[2] * (dcut + (double)(i + 1) / moves.Count * (dcut2 - dcut))))); this.VertexCount++;
 				}
 				// One normal is computed per vertex pair and stored twice, so Normals stays
 				// aligned with Vertices. Each normal is the cross product of the vector to the
@@ -451,8 +439,7 @@ namespace MeshGeneration{
 					OpenTK.Vector3 right;
 					// The last pair has no next pair, so it reuses the previous pair's vectors.
 					// Its normal then matches the second-to-last quad.
-					bool flag4 = j == 2 * moves.Count;
-					if (flag4)
+					if (j == 2 * moves.Count)
 					{
 						left = this.Vertices[j - 1] - this.Vertices[j - 2];
 						right = this.Vertices[j] - this.Vertices[j - 2];
@@ -464,10 +451,10 @@ namespace MeshGeneration{
 					}
 					// Normalize on a zero cross product gives NaN. That happens when the depth is
 					// zero or when consecutive points coincide.
-					OpenTK.Vector3 item = OpenTK.Vector3.Cross(left, right);
-					item.Normalize();
-					this.Normals.Add(item);
-					this.Normals.Add(item);
+					OpenTK.Vector3 normal = OpenTK.Vector3.Cross(left, right);
+					normal.Normalize();
+					this.Normals.Add(normal);
+					this.Normals.Add(normal);
 					j += 2;
 				}
 				// Each step of k emits two triangles joining pair (k-3, k-2) to pair (k-1, k).
@@ -504,12 +491,10 @@ namespace MeshGeneration{
 			internal StockObject(System.Drawing.Color color, ncStock stock)
 			{
 				float step = 0.09817477f;
-				this.EdgeColor = new OpenTK.Vector3((float)color.R / 255f, (float)color.G / 255f, (float)color.B / 255f);
-				bool flag = stock.Type == ncStock.StockType.None;
-				if (!flag)
+				this.EdgeColor = new OpenTK.Vector3(color.R / 255f, color.G / 255f, color.B / 255f);
+				if (stock.Type != ncStock.StockType.None)
 				{
-					bool flag2 = stock.Type == ncStock.StockType.Block;
-					if (flag2)
+					if (stock.Type == ncStock.StockType.Block)
 					{
 						// Corners 0–3 form the bottom rectangle at Min.Z, and corners 4–7 form the
 						// same rectangle at Max.Z, in matching order.
@@ -555,13 +540,12 @@ namespace MeshGeneration{
 						// 0, 10, 20, 30 and 40. Counts of 1000 or more skip that direction
 						// entirely.
 						int lineCount = (int)Math.Floor((stock.Max.X - stock.Min.X) / stock.GridSpacing.X);
-						bool flag3 = lineCount < 1000;
-						if (flag3)
+						if (lineCount < 1000)
 						{
 							for (int i = 0; i < lineCount; i++)
 							{
-								this.EdgeVertices.Add(new OpenTK.Vector3((float)(stock.Min.X + (double)i * stock.GridSpacing.X), (float)stock.Min.Y, (float)stock.Max.Z));
-								this.EdgeVertices.Add(new OpenTK.Vector3((float)(stock.Min.X + (double)i * stock.GridSpacing.X), (float)stock.Max.Y, (float)stock.Max.Z));
+								this.EdgeVertices.Add(new OpenTK.Vector3((float)(stock.Min.X + i * stock.GridSpacing.X), (float)stock.Min.Y, (float)stock.Max.Z));
+								this.EdgeVertices.Add(new OpenTK.Vector3((float)(stock.Min.X + i * stock.GridSpacing.X), (float)stock.Max.Y, (float)stock.Max.Z));
 								// New grid vertices are indexed from the running EdgeVertexCount,
 								// so they follow the 8 corners without overlap.
 								this.EdgeIndices.Add(this.EdgeVertexCount);
@@ -571,13 +555,12 @@ namespace MeshGeneration{
 							}
 						}
 						lineCount = (int)Math.Floor((stock.Max.Y - stock.Min.Y) / stock.GridSpacing.Y);
-						bool flag4 = lineCount < 1000;
-						if (flag4)
+						if (lineCount < 1000)
 						{
 							for (int i = 0; i < lineCount; i++)
 							{
-								this.EdgeVertices.Add(new OpenTK.Vector3((float)stock.Min.X, (float)(stock.Min.Y + (double)i * stock.GridSpacing.Y), (float)stock.Max.Z));
-								this.EdgeVertices.Add(new OpenTK.Vector3((float)stock.Max.X, (float)(stock.Min.Y + (double)i * stock.GridSpacing.Y), (float)stock.Max.Z));
+								this.EdgeVertices.Add(new OpenTK.Vector3((float)stock.Min.X, (float)(stock.Min.Y + i * stock.GridSpacing.Y), (float)stock.Max.Z));
+								this.EdgeVertices.Add(new OpenTK.Vector3((float)stock.Max.X, (float)(stock.Min.Y + i * stock.GridSpacing.Y), (float)stock.Max.Z));
 								this.EdgeIndices.Add(this.EdgeVertexCount);
 								this.EdgeIndices.Add(this.EdgeVertexCount + 1);
 								this.EdgeVertexCount += 2;
@@ -589,8 +572,7 @@ namespace MeshGeneration{
 					{
 						MeshTools.Mesh mesh = new MeshTools.Mesh();
 						List<ncProfile> profile;
-						bool flag5 = stock.Type == ncStock.StockType.CylinderX;
-						if (flag5)
+						if (stock.Type == ncStock.StockType.CylinderX)
 						{
 							profile = new List<ncProfile>();
 							{
@@ -605,8 +587,7 @@ namespace MeshGeneration{
 						}
 						else
 						{
-							bool flag6 = stock.Type == ncStock.StockType.CylinderY;
-							if (flag6)
+							if (stock.Type == ncStock.StockType.CylinderY)
 							{
 								profile = new List<ncProfile>();
 								{
@@ -618,8 +599,7 @@ namespace MeshGeneration{
 							}
 							else
 							{
-								bool flag7 = stock.Type == ncStock.StockType.CylinderZ;
-								if (flag7)
+								if (stock.Type == ncStock.StockType.CylinderZ)
 								{
 									profile = new List<ncProfile>();
 									{
@@ -631,10 +611,10 @@ namespace MeshGeneration{
 								}
 							}
 						}
-						foreach (MeshTools.Edge current in mesh.Edges)
+						foreach (MeshTools.Edge edge in mesh.Edges)
 						{
-							this.EdgeVertices.Add(new OpenTK.Vector3((float)current.Start[0], (float)current.Start[1], (float)current.Start[2]));
-							this.EdgeVertices.Add(new OpenTK.Vector3((float)current.End[0], (float)current.End[1], (float)current.End[2]));
+							this.EdgeVertices.Add(new OpenTK.Vector3(edge.Start[0], edge.Start[1], edge.Start[2]));
+							this.EdgeVertices.Add(new OpenTK.Vector3(edge.End[0], edge.End[1], edge.End[2]));
 							this.EdgeVertexCount += 2;
 						}
 						// Revolved edges are stored as start/end pairs, so their indices are
@@ -676,9 +656,8 @@ namespace MeshGeneration{
 			internal ToolpathScene.CutSweep Sweep = null;
 			internal int[] GetIndices(int offset = 0)
 			{
-				bool flag = this.IndexCount < 1;
 				int[] result;
-				if (flag)
+				if (this.IndexCount < 1)
 				{
 					result = new int[0];
 				}
@@ -753,17 +732,15 @@ namespace MeshGeneration{
 			/// </summary>
 			internal ToolpathLine(List<ncMove> moves, System.Drawing.Color color, ncKin kinematics = null)
 			{
-				bool flag = moves.Any<ncMove>();
-				if (flag)
+				if (moves.Any<ncMove>())
 				{
-					this.LineColor = new OpenTK.Vector3((float)color.R / 255f, (float)color.G / 255f, (float)color.B / 255f);
+					this.LineColor = new OpenTK.Vector3(color.R / 255f, color.G / 255f, color.B / 255f);
 					this.Key = moves.First<ncMove>().MoveGuid;
 					this.AddMoves(moves);
 					// A sweep is built only when both the start depth of the first move and the
 					// end depth of the last move exceed 1E-06 in size, and kinematics is supplied.
 					// Otherwise Sweep stays null, and callers must check it.
-					bool flag2 = Math.Abs(moves.First<ncMove>().Dcut0) > 1E-06 && Math.Abs(moves.Last<ncMove>().Dcut) > 1E-06 && kinematics != null;
-					if (flag2)
+					if (Math.Abs(moves.First<ncMove>().Dcut0) > 1E-06 && Math.Abs(moves.Last<ncMove>().Dcut) > 1E-06 && kinematics != null)
 					{
 						this.Sweep = new ToolpathScene.CutSweep();
 						this.Sweep.Build(moves, kinematics);
@@ -802,8 +779,7 @@ namespace MeshGeneration{
 				this.FillColor = color;
 				this.EdgeColor = new OpenTK.Vector3(0.25f, 0.25f, 0.25f);
 				float step = 0.0981747732f;
-				bool flag = axis < 0;
-				if (flag)
+				if (axis < 0)
 				{
 					MeshTools.Triangle triangle = new MeshTools.Triangle();
 					triangle.Vertex0 = new OpenTK.Vector3(3.5f, 2.633975f, -5f);
@@ -1358,12 +1334,12 @@ namespace MeshGeneration{
 					triangle.ComputeNormal();
 					mesh.Triangles.Add(triangle.Copy());
 					mesh.ComputeEdges(0.95f);
-					foreach (MeshTools.Triangle current in mesh.Triangles)
+					foreach (MeshTools.Triangle face in mesh.Triangles)
 					{
-						this.FaceNormals.AddRange(Enumerable.Repeat<OpenTK.Vector3>(new OpenTK.Vector3((float)current.Normal[0], (float)current.Normal[1], (float)current.Normal[2]), 3));
-						this.FaceVertices.Add(new OpenTK.Vector3((float)current.Vertex0[0] / 2f, (float)current.Vertex0[1] / 2f, (float)current.Vertex0[2] / 2f));
-						this.FaceVertices.Add(new OpenTK.Vector3((float)current.Vertex1[0] / 2f, (float)current.Vertex1[1] / 2f, (float)current.Vertex1[2] / 2f));
-						this.FaceVertices.Add(new OpenTK.Vector3((float)current.Vertex2[0] / 2f, (float)current.Vertex2[1] / 2f, (float)current.Vertex2[2] / 2f));
+						this.FaceNormals.AddRange(Enumerable.Repeat<OpenTK.Vector3>(new OpenTK.Vector3(face.Normal[0], face.Normal[1], face.Normal[2]), 3));
+						this.FaceVertices.Add(new OpenTK.Vector3(face.Vertex0[0] / 2f, face.Vertex0[1] / 2f, face.Vertex0[2] / 2f));
+						this.FaceVertices.Add(new OpenTK.Vector3(face.Vertex1[0] / 2f, face.Vertex1[1] / 2f, face.Vertex1[2] / 2f));
+						this.FaceVertices.Add(new OpenTK.Vector3(face.Vertex2[0] / 2f, face.Vertex2[1] / 2f, face.Vertex2[2] / 2f));
 						this.FaceVertexCount += 3;
 					}
 					for (int i = 0; i < this.FaceVertexCount; i++)
@@ -1371,10 +1347,10 @@ namespace MeshGeneration{
 						this.FaceIndices.Add(i);
 						this.FaceIndexCount++;
 					}
-					foreach (MeshTools.Edge current2 in mesh.Edges)
+					foreach (MeshTools.Edge edge in mesh.Edges)
 					{
-						this.EdgeVertices.Add(new OpenTK.Vector3((float)current2.Start[0] / 2f, (float)current2.Start[1] / 2f, (float)current2.Start[2] / 2f));
-						this.EdgeVertices.Add(new OpenTK.Vector3((float)current2.End[0] / 2f, (float)current2.End[1] / 2f, (float)current2.End[2] / 2f));
+						this.EdgeVertices.Add(new OpenTK.Vector3(edge.Start[0] / 2f, edge.Start[1] / 2f, edge.Start[2] / 2f));
+						this.EdgeVertices.Add(new OpenTK.Vector3(edge.End[0] / 2f, edge.End[1] / 2f, edge.End[2] / 2f));
 						this.EdgeVertexCount += 2;
 					}
 					for (int i = 0; i < this.EdgeVertexCount; i++)
@@ -1395,18 +1371,18 @@ namespace MeshGeneration{
 					List<ncProfile> profile = new List<ncProfile>();
 					{
 						profile.Add(new ncProfile(BeldeNia.ncProfile.ProfileType.MoveTo, new ncCoord2d(0.0, 0.0), new ncCoord2d(0.0, 0.0)));
-						profile.Add(new ncProfile(BeldeNia.ncProfile.ProfileType.LineTo, new ncCoord2d((double)shaftRadius, 0.0), new ncCoord2d(0.0, 0.0)));
-						profile.Add(new ncProfile(BeldeNia.ncProfile.ProfileType.LineTo, new ncCoord2d((double)shaftRadius, (double)shaftLength), new ncCoord2d(0.0, 0.0)));
-						profile.Add(new ncProfile(BeldeNia.ncProfile.ProfileType.LineTo, new ncCoord2d((double)headRadius, (double)shaftLength), new ncCoord2d(0.0, 0.0)));
-						profile.Add(new ncProfile(BeldeNia.ncProfile.ProfileType.LineTo, new ncCoord2d(0.0, (double)(shaftLength + headLength)), new ncCoord2d(0.0, 0.0)));
+						profile.Add(new ncProfile(BeldeNia.ncProfile.ProfileType.LineTo, new ncCoord2d(shaftRadius, 0.0), new ncCoord2d(0.0, 0.0)));
+						profile.Add(new ncProfile(BeldeNia.ncProfile.ProfileType.LineTo, new ncCoord2d(shaftRadius, shaftLength), new ncCoord2d(0.0, 0.0)));
+						profile.Add(new ncProfile(BeldeNia.ncProfile.ProfileType.LineTo, new ncCoord2d(headRadius, shaftLength), new ncCoord2d(0.0, 0.0)));
+						profile.Add(new ncProfile(BeldeNia.ncProfile.ProfileType.LineTo, new ncCoord2d(0.0, (shaftLength + headLength)), new ncCoord2d(0.0, 0.0)));
 					}
 					MeshTools.RevolveProfileWithArcs(profile, ref mesh, axis, step, step);
-					foreach (MeshTools.Triangle current3 in mesh.Triangles)
+					foreach (MeshTools.Triangle face in mesh.Triangles)
 					{
-						this.FaceNormals.AddRange(Enumerable.Repeat<OpenTK.Vector3>(new OpenTK.Vector3((float)current3.Normal[0], (float)current3.Normal[1], (float)current3.Normal[2]), 3));
-						this.FaceVertices.Add(new OpenTK.Vector3((float)current3.Vertex0[0], (float)current3.Vertex0[1], (float)current3.Vertex0[2]));
-						this.FaceVertices.Add(new OpenTK.Vector3((float)current3.Vertex1[0], (float)current3.Vertex1[1], (float)current3.Vertex1[2]));
-						this.FaceVertices.Add(new OpenTK.Vector3((float)current3.Vertex2[0], (float)current3.Vertex2[1], (float)current3.Vertex2[2]));
+						this.FaceNormals.AddRange(Enumerable.Repeat<OpenTK.Vector3>(new OpenTK.Vector3(face.Normal[0], face.Normal[1], face.Normal[2]), 3));
+						this.FaceVertices.Add(new OpenTK.Vector3(face.Vertex0[0], face.Vertex0[1], face.Vertex0[2]));
+						this.FaceVertices.Add(new OpenTK.Vector3(face.Vertex1[0], face.Vertex1[1], face.Vertex1[2]));
+						this.FaceVertices.Add(new OpenTK.Vector3(face.Vertex2[0], face.Vertex2[1], face.Vertex2[2]));
 						this.FaceVertexCount += 3;
 					}
 					for (int i = 0; i < this.FaceVertexCount; i++)
@@ -1506,24 +1482,21 @@ namespace MeshGeneration{
 			{
 				this.Offset.X = -1f * (width / height) * scale + 0.3f * this.ScaleFactor * scale;
 				this.Offset.Y = -1f * scale + 0.3f * this.ScaleFactor * scale;
-				bool flag = this.Kind == GlyphKind.Square;
-				if (flag)
+				if (this.Kind == GlyphKind.Square)
 				{
 					this.Offset.X += 0.24f * this.ScaleFactor * matrix[0, 0] * scale;
 					this.Offset.Y += 0.24f * this.ScaleFactor * matrix[0, 1] * scale;
 				}
 				else
 				{
-					bool flag2 = this.Kind == GlyphKind.Arrow;
-					if (flag2)
+					if (this.Kind == GlyphKind.Arrow)
 					{
 						this.Offset.X += 0.24f * this.ScaleFactor * matrix[1, 0] * scale;
 						this.Offset.Y += 0.24f * this.ScaleFactor * matrix[1, 1] * scale;
 					}
 					else
 					{
-						bool flag3 = this.Kind == GlyphKind.Triangle;
-						if (flag3)
+						if (this.Kind == GlyphKind.Triangle)
 						{
 							this.Offset.X += 0.24f * this.ScaleFactor * matrix[2, 0] * scale;
 							this.Offset.Y += 0.24f * this.ScaleFactor * matrix[2, 1] * scale;
@@ -1666,15 +1639,14 @@ namespace MeshGeneration{
 		{
 			List<ToolpathScene.ToolBody> list = new List<ToolpathScene.ToolBody>();
 			float step = 0.09817477f;
-			bool flag = tool.Type == ncTool.ToolType.NULL;
-			if (flag)
+			if (tool.Type == ncTool.ToolType.NULL)
 			{
 				ToolpathScene.ToolBody cone = new ToolpathScene.ToolBody();
 				cone.IsVisible = true;
 				cone.Style = ToolpathScene.SceneObject.RenderStyle.Default;
 				cone.ToolNumber = tool.Nb;
-				cone.EdgeColor = new OpenTK.Vector3((float)color.R / 255f, (float)color.G / 255f, (float)color.B / 255f);
-				cone.FillColor = new OpenTK.Vector3((float)color.R / 255f, (float)color.G / 255f, (float)color.B / 255f);
+				cone.EdgeColor = new OpenTK.Vector3(color.R / 255f, color.G / 255f, color.B / 255f);
+				cone.FillColor = new OpenTK.Vector3(color.R / 255f, color.G / 255f, color.B / 255f);
 				cone.BuildCone(1E+09f, 1f);
 				list.Add(cone);
 			}
@@ -1685,8 +1657,7 @@ namespace MeshGeneration{
 				cutter.Style = ToolpathScene.SceneObject.RenderStyle.Default;
 				cutter.ToolNumber = tool.Nb;
 				MeshTools.Mesh mesh = new MeshTools.Mesh();
-				bool flag2 = tool.Type == ncTool.ToolType.STL;
-				if (flag2)
+				if (tool.Type == ncTool.ToolType.STL)
 				{
 					mesh = MeshTools.LoadMesh(tool.StlFileName, new ncPartPos());
 					mesh.ComputeEdges(0.8f);
@@ -1703,28 +1674,23 @@ namespace MeshGeneration{
 				MeshTools.Rotate(ref mesh, 0f, 0f, (float)tool.MountAngle);
 				// At most one of these axis remaps applies, because ToolAxis holds a single value.
 				// Z needs no remap, since the profiles are revolved about axis 2.
-				bool flag3 = tool.Axis == ncTool.ToolAxis.X;
-				if (flag3)
+				if (tool.Axis == ncTool.ToolAxis.X)
 				{
 					MeshTools.SwapXAndZ(ref mesh);
 				}
-				bool flag4 = tool.Axis == ncTool.ToolAxis.Y;
-				if (flag4)
+				if (tool.Axis == ncTool.ToolAxis.Y)
 				{
 					MeshTools.SwapYAndZ(ref mesh);
 				}
-				bool flag5 = tool.Axis == ncTool.ToolAxis.InvZ;
-				if (flag5)
+				if (tool.Axis == ncTool.ToolAxis.InvZ)
 				{
 					MeshTools.MirrorZ(ref mesh);
 				}
-				bool flag6 = tool.Axis == ncTool.ToolAxis.InvY;
-				if (flag6)
+				if (tool.Axis == ncTool.ToolAxis.InvY)
 				{
 					MeshTools.MirrorY(ref mesh);
 				}
-				bool flag7 = tool.Axis == ncTool.ToolAxis.InvX;
-				if (flag7)
+				if (tool.Axis == ncTool.ToolAxis.InvX)
 				{
 					MeshTools.MirrorX(ref mesh);
 				}
@@ -1732,10 +1698,9 @@ namespace MeshGeneration{
 				// Tool bodies get black outlines. The cutter fill comes from the tool color, while
 				// the color argument is used only for the NULL cone.
 				cutter.EdgeColor = new OpenTK.Vector3(0f, 0f, 0f);
-				cutter.FillColor = new OpenTK.Vector3((float)tool.Color.R / 255f, (float)tool.Color.G / 255f, (float)tool.Color.B / 255f);
+				cutter.FillColor = new OpenTK.Vector3(tool.Color.R / 255f, tool.Color.G / 255f, tool.Color.B / 255f);
 				list.Add(cutter);
-				bool flag8 = tool.Type != ncTool.ToolType.STL;
-				if (flag8)
+				if (tool.Type != ncTool.ToolType.STL)
 				{
 					ToolpathScene.ToolBody shaft = new ToolpathScene.ToolBody();
 					shaft.IsVisible = true;
@@ -1745,28 +1710,23 @@ namespace MeshGeneration{
 					MeshTools.RevolveProfileWithArcs(tool.GetShaftGeo(), ref mesh, 2, step, step);
 					MeshTools.RevolveProfileLines(tool.GetShaftGeo(), ref mesh, 2, step);
 					MeshTools.Rotate(ref mesh, 0f, 0f, (float)tool.MountAngle);
-					bool flag9 = tool.Axis == ncTool.ToolAxis.X;
-					if (flag9)
+					if (tool.Axis == ncTool.ToolAxis.X)
 					{
 						MeshTools.SwapXAndZ(ref mesh);
 					}
-					bool flag10 = tool.Axis == ncTool.ToolAxis.Y;
-					if (flag10)
+					if (tool.Axis == ncTool.ToolAxis.Y)
 					{
 						MeshTools.SwapYAndZ(ref mesh);
 					}
-					bool flag11 = tool.Axis == ncTool.ToolAxis.InvZ;
-					if (flag11)
+					if (tool.Axis == ncTool.ToolAxis.InvZ)
 					{
 						MeshTools.MirrorZ(ref mesh);
 					}
-					bool flag12 = tool.Axis == ncTool.ToolAxis.InvY;
-					if (flag12)
+					if (tool.Axis == ncTool.ToolAxis.InvY)
 					{
 						MeshTools.MirrorY(ref mesh);
 					}
-					bool flag13 = tool.Axis == ncTool.ToolAxis.InvX;
-					if (flag13)
+					if (tool.Axis == ncTool.ToolAxis.InvX)
 					{
 						MeshTools.MirrorX(ref mesh);
 					}
@@ -1778,8 +1738,7 @@ namespace MeshGeneration{
 				}
 			}
 			ncHolder holder = tool.Holder;
-			bool flag14 = holder != null;
-			if (flag14)
+			if (holder != null)
 			{
 				ToolpathScene.ToolBody holderBody = new ToolpathScene.ToolBody();
 				holderBody.IsVisible = true;
@@ -1788,8 +1747,7 @@ namespace MeshGeneration{
 				MeshTools.Mesh mesh = new MeshTools.Mesh();
 				// Only a non-empty file name selects the STL holder. Otherwise the holder is
 				// revolved from the tool's holder profile.
-				bool flag15 = holder.StlFileName != string.Empty;
-				if (flag15)
+				if (holder.StlFileName != string.Empty)
 				{
 					mesh = MeshTools.LoadMesh(holder.StlFileName, new ncPartPos());
 					mesh.ComputeEdges(0.8f);
@@ -1803,34 +1761,29 @@ namespace MeshGeneration{
 				// so the offset follows the tool axis, as the cutter does.
 				MeshTools.Translate(ref mesh, 0f, 0f, (float)tool.HeightComp);
 				MeshTools.Rotate(ref mesh, 0f, 0f, (float)tool.MountAngle);
-				bool flag16 = tool.Axis == ncTool.ToolAxis.X;
-				if (flag16)
+				if (tool.Axis == ncTool.ToolAxis.X)
 				{
 					MeshTools.SwapXAndZ(ref mesh);
 				}
-				bool flag17 = tool.Axis == ncTool.ToolAxis.Y;
-				if (flag17)
+				if (tool.Axis == ncTool.ToolAxis.Y)
 				{
 					MeshTools.SwapYAndZ(ref mesh);
 				}
-				bool flag18 = tool.Axis == ncTool.ToolAxis.InvZ;
-				if (flag18)
+				if (tool.Axis == ncTool.ToolAxis.InvZ)
 				{
 					MeshTools.MirrorZ(ref mesh);
 				}
-				bool flag19 = tool.Axis == ncTool.ToolAxis.InvY;
-				if (flag19)
+				if (tool.Axis == ncTool.ToolAxis.InvY)
 				{
 					MeshTools.MirrorY(ref mesh);
 				}
-				bool flag20 = tool.Axis == ncTool.ToolAxis.InvX;
-				if (flag20)
+				if (tool.Axis == ncTool.ToolAxis.InvX)
 				{
 					MeshTools.MirrorX(ref mesh);
 				}
 				holderBody.AddMesh(mesh);
 				holderBody.EdgeColor = new OpenTK.Vector3(0f, 0f, 0f);
-				holderBody.FillColor = new OpenTK.Vector3((float)holder.Color.R / 255f, (float)holder.Color.G / 255f, (float)holder.Color.B / 255f);
+				holderBody.FillColor = new OpenTK.Vector3(holder.Color.R / 255f, holder.Color.G / 255f, holder.Color.B / 255f);
 				list.Add(holderBody);
 			}
 			return list;
