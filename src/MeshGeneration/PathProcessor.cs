@@ -337,8 +337,8 @@ namespace MeshGeneration
 													homeMove.MoveType = ncMove.MoveType.Rapid;
 													homeMove.Start = homeMove.End.Clone();
 													homeMove.StartAngles = homeMove.EndAngles.Clone();
-													homeMove.End = new VectorExpression(def.HomePosXYZ.X * def.ConversionFactorX, def.HomePosXYZ.Y * def.ConversionFactorY, def.HomePosXYZ.Z * def.ConversionFactorZ);
-													homeMove.EndAngles = new VectorExpression(def.HomePosABC.X * def.ConversionFactorA * Math.PI / 180.0, def.HomePosABC.Y * def.ConversionFactorB * Math.PI / 180.0, def.HomePosABC.Z * def.ConversionFactorC * Math.PI / 180.0);
+													homeMove.End = StartState.HomePosition(def);
+													homeMove.EndAngles = StartState.HomeAngles(def);
 													homeMove.Length = Math.Sqrt(Math.Pow(homeMove.End.X - homeMove.Start.X, 2.0) + Math.Pow(homeMove.End.Y - homeMove.Start.Y, 2.0) + Math.Pow(homeMove.End.Z - homeMove.Start.Z, 2.0));
 													result.Moves.Add(homeMove.ToMove());
 													state.End = homeMove.End.Clone();
@@ -362,8 +362,8 @@ namespace MeshGeneration
 													returnMove.MoveType = ncMove.MoveType.Rapid;
 													returnMove.Start = returnMove.End.Clone();
 													returnMove.StartAngles = returnMove.EndAngles.Clone();
-													returnMove.End = new VectorExpression(def.HomePosXYZ.X * def.ConversionFactorX, def.HomePosXYZ.Y * def.ConversionFactorY, def.HomePosXYZ.Z * def.ConversionFactorZ);
-													returnMove.EndAngles = new VectorExpression(def.HomePosABC.X * def.ConversionFactorA * Math.PI / 180.0, def.HomePosABC.Y * def.ConversionFactorB * Math.PI / 180.0, def.HomePosABC.Z * def.ConversionFactorC * Math.PI / 180.0);
+													returnMove.End = StartState.HomePosition(def);
+													returnMove.EndAngles = StartState.HomeAngles(def);
 													returnMove.Length = Math.Sqrt(Math.Pow(returnMove.End.X - returnMove.Start.X, 2.0) + Math.Pow(returnMove.End.Y - returnMove.Start.Y, 2.0) + Math.Pow(returnMove.End.Z - returnMove.Start.Z, 2.0));
 													result.Moves.Add(returnMove.ToMove());
 													state.End = returnMove.End.Clone();
@@ -1183,12 +1183,8 @@ namespace MeshGeneration
 				KinMode = def.Mode;
 				KinDefinition = def.CoordDef;
 				Active = true;
-				End.X = def.HomePosXYZ.X * def.ConversionFactorX;
-				End.Y = def.HomePosXYZ.Y * def.ConversionFactorY;
-				End.Z = def.HomePosXYZ.Z * def.ConversionFactorZ;
-				EndAngles.X = def.HomePosABC.X * def.ConversionFactorA * Math.PI / 180.0;
-				EndAngles.Y = def.HomePosABC.Y * def.ConversionFactorB * Math.PI / 180.0;
-				EndAngles.Z = def.HomePosABC.Z * def.ConversionFactorC * Math.PI / 180.0;
+				End = HomePosition(def);
+				EndAngles = HomeAngles(def);
 				Speed = new ValueExpression(0.0);
 				Feed = new ValueExpression(def.DefaultFeedRate);
 				DepthCut = def.DepthCut;
@@ -1253,6 +1249,22 @@ namespace MeshGeneration
 					BevelEnd.AngleB = def.BevelAngleBOffset * Math.PI / 180.0;
 					BevelEnd.Mode = BevelState.BevelMode.Pending;
 				}
+			}
+
+			/// <summary>
+			/// The machine home in working units, as the start and the home moves take it.
+			/// </summary>
+			internal static VectorExpression HomePosition(ncMachineDef def)
+			{
+				return new VectorExpression(def.HomePosXYZ.X * def.ConversionFactorX, def.HomePosXYZ.Y * def.ConversionFactorY, def.HomePosXYZ.Z * def.ConversionFactorZ);
+			}
+
+			/// <summary>
+			/// The machine home's angles in radians.
+			/// </summary>
+			internal static VectorExpression HomeAngles(ncMachineDef def)
+			{
+				return new VectorExpression(def.HomePosABC.X * def.ConversionFactorA * Math.PI / 180.0, def.HomePosABC.Y * def.ConversionFactorB * Math.PI / 180.0, def.HomePosABC.Z * def.ConversionFactorC * Math.PI / 180.0);
 			}
 
 			/// <summary>
